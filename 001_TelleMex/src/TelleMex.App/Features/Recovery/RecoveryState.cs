@@ -1,0 +1,4 @@
+namespace TelleMex.App.Features.Recovery
+{
+    public enum RecoveryState { Idle, Sending, Sent, Error }
+}

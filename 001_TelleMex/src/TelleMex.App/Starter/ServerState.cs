@@ -1,0 +1,4 @@
+namespace TelleMex.App.Starter
+{
+    public enum ServerState { Checking, Online, Offline }
+}

@@ -1,0 +1,12 @@
+using TelleMex.Core;
+
+namespace TelleMex.App.Starter;
+
+public sealed class StarterStageException : Exception
+{
+    public StarterError Error { get; }
+    public string Code => Error.Code;
+    public string Title => StarterText.T(Error.Title);
+    public string UserMessage => StarterText.T(Error.Message);
+    public bool CanContinue => Error.CanContinue;
+}

@@ -1,0 +1,9 @@
+namespace Dalsavik.Config
+{
+    public enum ServerType
+    {
+        Update,
+        Game,
+        Build
+    }
+}

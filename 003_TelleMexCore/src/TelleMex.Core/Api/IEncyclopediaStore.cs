@@ -1,0 +1,6 @@
+namespace TelleMex.Core;
+
+public interface IEncyclopediaStore
+{
+    Task<string> ReadAsync(string relativePath, CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+namespace TelleMex.Core;
+
+public interface ITokenStore
+{
+    string? Load();
+    void Save(string token);
+    void Clear();
+}

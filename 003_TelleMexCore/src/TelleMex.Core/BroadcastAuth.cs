@@ -1,0 +1,10 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace TelleMex.Core;
+
+/// <summary>認証済みのセッション。</summary>
+public sealed record AuthSession(string Token, string Name);
+
+public readonly record struct AuthResult(bool Ok, string Message, AuthSession? Session = null);

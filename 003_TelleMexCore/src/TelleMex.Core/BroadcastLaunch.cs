@@ -1,0 +1,15 @@
+namespace TelleMex.Core;
+
+/// <summary>起動許可。</summary>
+public sealed record LaunchPermit(
+    string Permit,
+    string StartId,
+    string RequestId,
+    int ReservationId,
+    int ExpiresIn);
+
+public readonly record struct LaunchPermitResult(
+    bool Ok,
+    string Message,
+    LaunchPermit? Permit = null,
+    bool EndpointMissing = false);
