@@ -188,6 +188,100 @@ public partial class MainWindow : Window
         OpenChat(UiText.T("Kanał drużynowy"));
     }
 
+    private void OpenChat(string name)
+    {
+        // Czat nie ma wlasnego transportu: rozmowa z graczem idzie przez skrzynke (mailbox/send), kanal druzynowy nie ma wywolania.
+        chatTargetName = name;
+        ChatOverlayTitle.Text = name;
+        ChatMessages.Children.Clear();
+        var channel = name == UiText.T("Kanał drużynowy");
+        ChatInput.IsEnabled = !channel;
+        SendChatButton.IsEnabled = !channel;
+        ChatMessages.Children.Add(new TextBlock
+        {
+            Text = channel ? UiText.T("Czat kanalu zostanie podlaczony wkrotce") : UiText.T("Wiadomosci z czatu trafiaja do skrzynki odbiorcy"),
+            FontSize = 11,
+            Foreground = MutedBrush(),
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 0, 0, 8)
+        });
+        SetChatTab("conversation");
+    }
+
+    private async void SendChatMessageClick(object sender, RoutedEventArgs e)
+    {
+        var text = ChatInput.Text.Trim();
+        if (text.Length == 0) return;
+        SendChatButton.IsEnabled = false;
+        var (ok, error) = await auth.SendMailAsync(chatTargetName, UiText.T("Wiadomosc z czatu"), text, closing.Token);
+        SendChatButton.IsEnabled = true;
+        if (ok) ChatInput.Clear();
+        ChatMessages.Children.Add(new TextBlock
+        {
+            Text = ok ? text : error,
+            FontSize = 12,
+            Foreground = ok ? LightBrush() : ErrBrush(),
+            TextWrapping = TextWrapping.Wrap,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            Margin = new Thickness(24, 2, 0, 2)
+        });
+        ChatScrollViewer.ScrollToEnd();
+    }
+
+    private void ChatInputKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter) SendChatMessageClick(sender, e);
+    }
+
+    private async Task BuildGuildSocialSectionAsync()
+    {
+        var (ok, msg, guilds) = await auth.FetchGuildsAsync(closing.Token);
+        GuildSocialContent.Children.Clear();
+        GuildSocialCount.Text = "";
+        GuildSocialHeader.Visibility = ok && guilds.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        if (!ok || guilds.Count == 0)
+        {
+            GuildSocialContent.Children.Add(new TextBlock { Text = ok ? UiText.T("Nie nalezysz do zadnej gildii") : msg, FontSize = 11, Foreground = MutedBrush(), Margin = new Thickness(14, 4, 14, 4) });
+            return;
+        }
+
+        int online = 0, members = 0;
+        foreach (var g in guilds)
+        {
+            var (detailOk, detailMsg, guild) = await auth.FetchGuildDetailAsync(g.Id, closing.Token);
+            GuildSocialContent.Children.Add(new TextBlock
+            {
+                Text = detailOk && guild is not null ? guild.Name : g.Name + " — " + detailMsg, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                Foreground = GoldBrush(), Margin = new Thickness(14, 2, 14, 4)
+            });
+            if (!detailOk || guild is null) continue;
+            online += guild.Members.Count(m => m.IsOnline);
+            members += guild.MemberCount;
+            foreach (var m in guild.Members)
+            {
+                var b = new Border { Padding = new Thickness(14, 4, 14, 4) };
+                var row = new DockPanel();
+                row.Children.Add(new Ellipse { Width = 8, Height = 8, Fill = m.IsOnline ? OnlineBrush() : MutedBrush(),
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
+                var txt = new StackPanel();
+                txt.Children.Add(new TextBlock { Text = m.Name, FontSize = 12, Foreground = m.IsOnline ? LightBrush() : MutedBrush() });
+                txt.Children.Add(new TextBlock { Text = m.Role, FontSize = 9, Foreground = MutedBrush() });
+                row.Children.Add(txt);
+                b.Child = row;
+                GuildSocialContent.Children.Add(b);
+            }
+        }
+        GuildSocialCount.Text = $"{online}/{members}";
+    }
+
+    private async Task UpdateInboxBadgeAsync()
+    {
+        var (ok, msg, mails) = await auth.FetchMailboxAsync("inbox", closing.Token);
+        var unread = mails.Count(m => !m.IsRead && !m.IsOutgoing);
+        InboxBadge.Visibility = unread > 0 ? Visibility.Visible : Visibility.Collapsed;
+        ChatInboxStatus.Text = !ok ? msg : unread > 0 ? $"{unread} {UiText.T("nowe wiadomosci")}" : UiText.T("Brak nowych wiadomosci");
+    }
+
     private async Task LoadSocialAsync()
     {
         try
@@ -530,6 +624,7 @@ public partial class MainWindow : Window
                     if (!mail.IsOutgoing && !mail.IsRead)
                     {
                         await auth.MarkMailReadAsync(mail.Id, closing.Token);
+                        await UpdateInboxBadgeAsync();
                     }
                 };
                 MailboxList.Children.Add(row);
@@ -551,5 +646,45 @@ public partial class MainWindow : Window
                 FontSize = 12
             });
         }
+    }
+
+    private void ShowMail(LauncherMail mail)
+    {
+        MailboxDetail.Children.Clear();
+        MailboxDetail.Children.Add(new TextBlock { Text = mail.Subject, FontSize = 16, FontWeight = FontWeights.SemiBold, Foreground = GoldBrush(), TextWrapping = TextWrapping.Wrap });
+        MailboxDetail.Children.Add(new TextBlock
+        {
+            Text = (mail.IsOutgoing ? UiText.T("do") + " " + mail.Recipient : UiText.T("od") + " " + mail.Sender) + " · " + mail.CreatedAt,
+            FontSize = 11,
+            Foreground = MutedBrush(),
+            Margin = new Thickness(0, 4, 0, 12)
+        });
+        MailboxDetail.Children.Add(new TextBlock { Text = mail.Body, FontSize = 12, Foreground = LightBrush(), LineHeight = 18, TextWrapping = TextWrapping.Wrap });
+    }
+
+    private void ComposeMailClick(object sender, RoutedEventArgs e)
+    {
+        MailboxDetail.Children.Clear();
+        var recipient = new TextBox { Style = S("InputBox"), Height = 30, Margin = new Thickness(0, 2, 0, 8) };
+        var subject = new TextBox { Style = S("InputBox"), Height = 30, Margin = new Thickness(0, 2, 0, 8) };
+        var body = new TextBox { Style = S("InputBox"), Height = 160, AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, VerticalContentAlignment = VerticalAlignment.Top };
+        var status = new TextBlock { FontSize = 11, Foreground = MutedBrush(), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        var send = new Button { Content = UiText.T("Wyslij wiadomosc"), Style = S("PrimaryButton"), HorizontalAlignment = HorizontalAlignment.Left, Padding = new Thickness(14, 6, 14, 6), Margin = new Thickness(0, 10, 0, 0) };
+        send.Click += async (_, _) =>
+        {
+            send.IsEnabled = false;
+            var (ok, error) = await auth.SendMailAsync(recipient.Text.Trim(), subject.Text.Trim(), body.Text, closing.Token);
+            send.IsEnabled = true;
+            if (!ok) { status.Text = error; status.Foreground = ErrBrush(); return; }
+            mailboxFolder = "sent";
+            await LoadMailboxAsync();
+        };
+        foreach (var (label, box) in new[] { ("Odbiorca", recipient), ("Temat", subject), ("Wiadomosc", body) })
+        {
+            MailboxDetail.Children.Add(new TextBlock { Text = UiText.T(label), FontSize = 10, Foreground = GoldBrush() });
+            MailboxDetail.Children.Add(box);
+        }
+        MailboxDetail.Children.Add(send);
+        MailboxDetail.Children.Add(status);
     }
 }

@@ -5,7 +5,7 @@ namespace TelleMex.App;
 
 public partial class MainWindow : Window
 {
-    private async Task ShowEntriesAsync(string id)
+    private async Task FillSystemDetailAsync(string id)
     {
         if (wikiSession == null) return;
         if (id.StartsWith("quest:", StringComparison.Ordinal))

@@ -35,6 +35,7 @@ namespace TelleMex.App
 
             bool enabled = settings.Settings.Enabled;
             long rowVersion = settings.Settings.RowVersion;
+            var section = new WhitelistSectionScope { owner = this, body = body, warn = bad };
 
             // Toggle row
             var toggleRow = new DockPanel { Margin = new Thickness(0, 0, 0, 12) };
@@ -43,7 +44,7 @@ namespace TelleMex.App
             toggleBtn.Click += async (_, __) =>
             {
                 toggleBtn.IsEnabled = false;
-                var r = await auth.UpdateWhitelistSettingsAsync(rowVersion, !enabled, "", closing.Token);
+                var r = await auth.SetWhitelistModeAsync(!enabled, "", Guid.NewGuid().ToString("N"), (int)rowVersion, closing.Token);
                 toggleBtn.IsEnabled = true;
                 if (!r.Ok) { toggleStatus.Text = UiText.T("Blad") + ": " + r.Message; toggleStatus.Foreground = bad; return; }
                 await LoadWhitelistSectionAsync(body);
@@ -77,20 +78,9 @@ namespace TelleMex.App
                     var rowStatus = new TextBlock { FontSize = 10, Foreground = muted, Margin = new Thickness(8, 4, 0, 0), VerticalAlignment = VerticalAlignment.Center };
                     var approve = new Button { Content = UiText.T("Akceptuj"), Style = S("PrimaryButton"), FontSize = 10, Padding = new Thickness(10, 4, 10, 4) };
                     var reject = new Button { Content = UiText.T("Odrzuc"), Style = S("SecondaryButton"), FontSize = 10, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(6, 0, 0, 0) };
-                    approve.Click += async (_, __) =>
-                    {
-                        approve.IsEnabled = false; reject.IsEnabled = false;
-                        var r = await auth.ApproveBetaRequestAsync(req.Id, 0, closing.Token);
-                        if (r.Ok) await LoadWhitelistSectionAsync(body);
-                        else { approve.IsEnabled = true; reject.IsEnabled = true; rowStatus.Text = (r.ResponseStatus == 409 ? UiText.T("Status zmieniony w innym oknie. Odswiezam.") : UiText.T("Blad") + ": " + r.Message); rowStatus.Foreground = bad; if (r.ResponseStatus == 409) await LoadWhitelistSectionAsync(body); }
-                    };
-                    reject.Click += async (_, __) =>
-                    {
-                        approve.IsEnabled = false; reject.IsEnabled = false;
-                        var r = await auth.RejectBetaRequestAsync(req.Id, "", null, closing.Token);
-                        if (r.Ok) await LoadWhitelistSectionAsync(body);
-                        else { approve.IsEnabled = true; reject.IsEnabled = true; rowStatus.Text = (r.ResponseStatus == 409 ? UiText.T("Status zmieniony w innym oknie. Odswiezam.") : UiText.T("Blad") + ": " + r.Message); rowStatus.Foreground = bad; if (r.ResponseStatus == 409) await LoadWhitelistSectionAsync(body); }
-                    };
+                    var betaRow = new BetaRequestRow { approve = approve, reject = reject, request = req, rowStatus = rowStatus, section = section };
+                    approve.Click += betaRow.OnApproveClick;
+                    reject.Click += betaRow.OnRejectClick;
                     actionRow.Children.Add(approve);
                     actionRow.Children.Add(reject);
                     actionRow.Children.Add(rowStatus);
@@ -142,37 +132,21 @@ namespace TelleMex.App
                 }
                 var actionRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
                 var gStatus = new TextBlock { FontSize = 10, Foreground = muted, Margin = new Thickness(8, 4, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+                var grantStatus = new WhitelistGrantStatus { gStatus = gStatus, row = new WhitelistGrantRow { grant = grant, section = section } };
                 if (grant.Status == "active")
                 {
                     var suspend = new Button { Content = UiText.T("Zawiesz"), Style = S("SecondaryButton"), FontSize = 10, Padding = new Thickness(10, 4, 10, 4) };
                     var revoke = new Button { Content = UiText.T("Cofnij"), Style = S("SecondaryButton"), FontSize = 10, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(6, 0, 0, 0) };
-                    suspend.Click += async (_, __) =>
-                    {
-                        suspend.IsEnabled = false; revoke.IsEnabled = false;
-                        var r = await auth.SuspendAccountAdminAsync(grant.AccountId, grant.RowVersion, "", closing.Token);
-                        if (r.Ok) { await LoadWhitelistSectionAsync(body); }
-                        else { suspend.IsEnabled = true; revoke.IsEnabled = true; gStatus.Text = r.ResponseStatus == 409 ? UiText.T("Status konta zmieniony w innym oknie. Odswiezam.") : UiText.T("Blad") + ": " + r.Message; gStatus.Foreground = bad; if (r.ResponseStatus == 409) await LoadWhitelistSectionAsync(body); }
-                    };
-                    revoke.Click += async (_, __) =>
-                    {
-                        suspend.IsEnabled = false; revoke.IsEnabled = false;
-                        var r = await auth.RevokeAccountAdminAsync(grant.AccountId, grant.RowVersion, "", closing.Token);
-                        if (r.Ok) { await LoadWhitelistSectionAsync(body); }
-                        else { suspend.IsEnabled = true; revoke.IsEnabled = true; gStatus.Text = r.ResponseStatus == 409 ? UiText.T("Status konta zmieniony w innym oknie. Odswiezam.") : UiText.T("Blad") + ": " + r.Message; gStatus.Foreground = bad; if (r.ResponseStatus == 409) await LoadWhitelistSectionAsync(body); }
-                    };
+                    var grantButtons = new ActiveGrantButtons { suspendBtn = suspend, revokeBtn = revoke, status = grantStatus };
+                    suspend.Click += grantButtons.OnSuspendClick;
+                    revoke.Click += grantButtons.OnRevokeClick;
                     actionRow.Children.Add(suspend);
                     actionRow.Children.Add(revoke);
                 }
                 else
                 {
                     var restore = new Button { Content = UiText.T("Przywroc"), Style = S("PrimaryButton"), FontSize = 10, Padding = new Thickness(10, 4, 10, 4) };
-                    restore.Click += async (_, __) =>
-                    {
-                        restore.IsEnabled = false;
-                        var r = await auth.RestoreAccountAdminAsync(grant.AccountId, grant.RowVersion, "", closing.Token);
-                        if (r.Ok) { await LoadWhitelistSectionAsync(body); }
-                        else { restore.IsEnabled = true; gStatus.Text = r.ResponseStatus == 409 ? UiText.T("Status konta zmieniony w innym oknie. Odswiezam.") : UiText.T("Blad") + ": " + r.Message; gStatus.Foreground = bad; if (r.ResponseStatus == 409) await LoadWhitelistSectionAsync(body); }
-                    };
+                    restore.Click += new InactiveGrantButtons { restoreBtn = restore, status = grantStatus }.OnRestoreClick;
                     actionRow.Children.Add(restore);
                 }
                 actionRow.Children.Add(gStatus);
@@ -189,7 +163,7 @@ namespace TelleMex.App
                 searchStatus.Foreground = new SolidColorBrush(Color.FromRgb(145, 170, 183));
                 searchResults.Children.Clear();
                 UserSearchResult result;
-                try { result = await auth.SearchUsersAsync(query, 15, closing.Token); }
+                try { result = UserSearchResult.From(await auth.LookupWhitelistAccountsAsync(query, closing.Token), await auth.ListWhitelistAsync(null, 50, 0, closing.Token)); }
                 catch (OperationCanceledException) { return; }
                 searchBtn.IsEnabled = true;
                 if (!result.Ok || result.Items == null)
@@ -291,18 +265,13 @@ namespace TelleMex.App
                             }
                             addBtn.IsEnabled = false;
                             string reason = (reasonCombo.SelectedItem is ComboBoxItem rc) ? (rc.Tag as string ?? "") : "";
-                            var r = await auth.AddWhitelistUserAsync(user.Login, charId, string.IsNullOrEmpty(reason) ? null : reason, grantType, closing.Token);
+                            var r = await auth.GrantWhitelistAsync(user.AccountId, true, grantType, null, null, reason, Guid.NewGuid().ToString("N"), null, closing.Token);
                             addBtn.IsEnabled = true;
                             if (!r.Ok)
                             {
                                 formStatus.Text = UiText.T("Blad") + ": " + r.Message;
                                 formStatus.Foreground = bad;
                                 return;
-                            }
-                            if (r.Warning != null)
-                            {
-                                formStatus.Text = UiText.T("Uwaga") + ": " + r.Warning + ".";
-                                formStatus.Foreground = gold;
                             }
                             await LoadWhitelistSectionAsync(body);
                         };

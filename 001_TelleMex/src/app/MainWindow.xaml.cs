@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         FlushMap();
         PostMap(new { floor = atlasFloor });
         foreach (var pair in mapLayers)
-            PostMap(new { detail = new { id = pair.Key, enabled = pair.Value } });
+            PostMap(new { layer = new { key = pair.Key, on = pair.Value } });
         FlushMap();
     }
 

@@ -18,7 +18,10 @@ public sealed record EncyclopediaItemRow(
     string SlotType,
     int? ClientId,
     bool HasSprite,
-    IReadOnlyList<string> MonsterIds);
+    IReadOnlyList<string> MonsterIds)
+{
+    public int ServerId => Id;
+}
 
 /// <summary>Strona przedmiotów.</summary>
 public sealed record EncyclopediaItemPage(

@@ -43,17 +43,28 @@ public static class PinnedTls
     }
 
     /// <summary>
-    /// HttpClient handler honouring Configure. <paramref name="allowRedirect"/> controls whether
-    /// redirects are followed.
+    /// HttpClient handler honouring Configure. <paramref name="allowAutoRedirect"/> controls whether
+    /// redirects are followed; <paramref name="setUserAgent"/> adds the launcher's User-Agent to requests
+    /// that have none; <paramref name="withPublicKey"/> applies the pin.
     /// </summary>
-    public static HttpMessageHandler CreateHandler(bool allowRedirect = true)
+    public static HttpMessageHandler CreateHandler(bool allowAutoRedirect = true, bool setUserAgent = false, bool withPublicKey = true)
     {
         var handler = new SocketsHttpHandler
         {
-            AllowAutoRedirect = allowRedirect,
+            AllowAutoRedirect = allowAutoRedirect,
             EnableMultipleHttp2Connections = true
         };
-        return Apply(handler);
+        var pinned = withPublicKey ? Apply(handler) : handler;
+        return setUserAgent ? new UserAgentHandler(pinned) : pinned;
+    }
+
+    private sealed class UserAgentHandler(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.Headers.UserAgent.Count == 0) request.Headers.UserAgent.ParseAdd("TelleMex/0.1.0");
+            return base.SendAsync(request, ct);
+        }
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ public static class StarterStages
     public const int Server = 3;
     public const int Assets = 4;
 
-    public static readonly (string Label, double Weight)[] All =
+    public static readonly (string Name, double Weight)[] All =
     [
         ("Sprawdzanie konfiguracji…", 0.08),
         ("Pobieranie manifestu aktualizacji…", 0.17),

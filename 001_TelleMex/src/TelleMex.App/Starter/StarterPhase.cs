@@ -3,5 +3,5 @@ namespace TelleMex.App.Starter
     /// <summary>
     /// Intro screen phases.
     /// </summary>
-    public enum StarterPhase { Intro, Loading, Ready, Error, Launching }
+    public enum StarterPhase { Idle, Intro, Loading, Ready, Error, Launching }
 }

@@ -9,7 +9,7 @@ namespace TelleMex.App;
 
 public partial class MainWindow
 {
-    async System.Threading.Tasks.Task ShowTask(string id)
+    async System.Threading.Tasks.Task FillTaskDetailAsync(string id)
     {
         var row = wikiSession?.Index.Tasks.FirstOrDefault(item => item.Id == id);
         if (row == null)
@@ -42,7 +42,7 @@ public partial class MainWindow
         AddLine(UiText.T("Nagroda liczona z configu serwera, nie z live dropu."));
     }
 
-    async System.Threading.Tasks.Task LoadEncyclopedia()
+    async System.Threading.Tasks.Task LoadEncyclopediaAsync()
     {
         if (encyclopediaLoaded)
         {
@@ -104,7 +104,7 @@ public partial class MainWindow
         }
     }
 
-    async System.Threading.Tasks.Task<List<WikiBookRow>> TalentRows(Func<string, string, bool> match)
+    async System.Threading.Tasks.Task<List<WikiBookRow>> TalentRowsAsync(Func<string, string, bool> match)
     {
         if (wikiSession?.Index.Systems.GetValueOrDefault("talents") != true)
         {
@@ -143,7 +143,7 @@ public partial class MainWindow
         return book;
     }
 
-    async System.Threading.Tasks.Task ShowMonster(string id, bool jump)
+    async System.Threading.Tasks.Task SelectMonsterAsync(string id, bool jump)
     {
         var ticket = ++wikiTicket;
         selectedMonster = id;

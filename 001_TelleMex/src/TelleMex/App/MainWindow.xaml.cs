@@ -102,4 +102,20 @@ public partial class MainWindow : Window
             await status.GrantActionAsync(() => row.section.owner.auth.RestoreWhitelistAsync(row.grant.AccountId, UiText.T("Przywrocono z panelu launchera"), Guid.NewGuid().ToString("N"), row.grant.RowVersion, row.section.owner.closing.Token), new[] { restoreBtn });
         }
     }
+
+    private sealed class WhitelistSectionScope
+    {
+        public MainWindow owner;
+        public StackPanel body;
+        public System.Windows.Media.Brush warn;
+    }
+
+    private sealed partial class BetaRequestRow
+    {
+        public Button approve;
+        public Button reject;
+        public BetaRequestInfo request;
+        public TextBlock rowStatus;
+        public WhitelistSectionScope section;
+    }
 }

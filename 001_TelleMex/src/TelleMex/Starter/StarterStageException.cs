@@ -4,6 +4,11 @@ namespace TelleMex.App.Starter;
 
 public sealed class StarterStageException : Exception
 {
+    public StarterStageException(StarterError error, Exception? inner) : base(error.Message, inner)
+    {
+        Error = error;
+    }
+
     public StarterError Error { get; }
     public string Code => Error.Code;
     public string Title => StarterText.T(Error.Title);

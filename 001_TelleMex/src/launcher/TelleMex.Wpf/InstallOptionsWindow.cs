@@ -15,10 +15,28 @@ public sealed class InstallOptionsWindow : Window
 
 	public InstallPreferences Selected { get; private set; }
 
+	public InstallOptionsWindow(string root, bool autoUpdate, string language)
+		: this(new InstallPreferences(root, autoUpdate, language, null, null, "classic-860", false, null), false)
+	{
+	}
+
 	public InstallOptionsWindow(InstallPreferences current, bool directoryRequired)
 	{
 		Selected = current;
 		language = current.Language;
+		Title = UiText.T("Instalacja i ustawienia Dalsavik"); Width = 560; SizeToContent = SizeToContent.Height;
+		WindowStartupLocation = WindowStartupLocation.CenterOwner; ResizeMode = ResizeMode.NoResize;
+		StackPanel panel = new StackPanel { Margin = new Thickness(24) }; Content = panel;
+		panel.Children.Add(new TextBlock { Text = "Miejsce instalacji klienta", FontWeight = FontWeights.SemiBold });
+		DockPanel row = new DockPanel { Margin = new Thickness(0, 8, 0, 4) }; panel.Children.Add(row);
+		Button browse = new Button { Content = "Wybierz folder", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(8, 0, 0, 0) };
+		browse.Click += Browse_Click; DockPanel.SetDock(browse, Dock.Right); row.Children.Add(browse);
+		path = new TextBox { Text = current.ClientDirectory ?? "", VerticalContentAlignment = VerticalAlignment.Center }; row.Children.Add(path);
+		panel.Children.Add(new TextBlock { Text = "Launcher pobierze data.zip i pliki uruchomieniowe do wybranego folderu", TextWrapping = TextWrapping.Wrap, Opacity = 0.7 });
+		automatic = new CheckBox { Content = "Pobieraj aktualizacje automatycznie przy starcie", IsChecked = current.AutoUpdate, Margin = new Thickness(0, 16, 0, 16) }; panel.Children.Add(automatic);
+		Button confirm = new Button { Content = "Zapisz i kontynuuj", IsDefault = true, HorizontalAlignment = HorizontalAlignment.Right, Padding = new Thickness(16, 6, 16, 6) };
+		confirm.Click += Confirm_Click; panel.Children.Add(confirm);
+		UiLocalizer.Apply(this);
 	}
 
 	private void Browse_Click(object sender, RoutedEventArgs e)

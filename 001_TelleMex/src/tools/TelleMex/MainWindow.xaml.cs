@@ -184,7 +184,7 @@ public partial class MainWindow : System.Windows.Window
             Status.Text=UiText.T("Operacja anulowana");
             PlayButton.Content=UiText.T("SPRAWDZ");
             plan=null;
-            availability.OnCheckFailed("cancelled",active:false);
+            availability.OnCheckFailed("cancelled",canRetry:false);
         }
         catch(Exception e)
         {
@@ -193,7 +193,7 @@ public partial class MainWindow : System.Windows.Window
             Detail.Text=UiText.T(e.Message);
             PlayButton.Content=UiText.T("PONOW");
             plan=null;
-            availability.OnCheckFailed("check_failed",active:true);
+            availability.OnCheckFailed("check_failed",canRetry:true);
         }
         finally
         {

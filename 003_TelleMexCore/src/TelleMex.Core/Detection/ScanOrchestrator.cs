@@ -7,5 +7,9 @@ public enum ScanMode
 {
     Auto,
     Quick,
-    Full
+    Full,
+    Refresh,
+    FullScan,
+    Verify,
+    Repair
 }

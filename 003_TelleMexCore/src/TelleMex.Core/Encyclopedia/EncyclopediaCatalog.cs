@@ -74,7 +74,8 @@ public sealed record EncyclopediaMonsterRow(
     IReadOnlyList<string> Immune,
     IReadOnlyDictionary<string, int> Elements,
     bool HasSprite,
-    int LookType);
+    int LookType,
+    string Race = "");
 
 /// <summary>
 /// Wiersz taska. <see cref="MonsterIds"/> to identyfikatory potworow nalezacych do taska.

@@ -19,4 +19,8 @@ public sealed record EncyclopediaLootItemRow(
     string Name,
     IReadOnlyList<string> MonsterIds,
     int? ClientId,
-    bool HasSprite);
+    bool HasSprite,
+    double ChancePercent = 0)
+{
+    public string ItemId => Id;
+}

@@ -204,7 +204,7 @@ public sealed class AuthService : IDisposable
                 return new LaunchPermitResult(false, "Sesja wygasla", null);
             }
             if (response.StatusCode == HttpStatusCode.NotFound)
-                return new LaunchPermitResult(false, "Portal nie obsluguje jeszcze rezerwacji startu.", null, PortalUnavailable: true);
+                return new LaunchPermitResult(false, "Portal nie obsluguje jeszcze rezerwacji startu.", null, EndpointMissing: true);
             if (json is { ValueKind: JsonValueKind.Object } body
                 && body.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True)
             {
@@ -224,7 +224,7 @@ public sealed class AuthService : IDisposable
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException)
         {
-            return new LaunchPermitResult(false, "Nie można połączyć z serwerem.", null, PortalUnavailable: true);
+            return new LaunchPermitResult(false, "Nie można połączyć z serwerem.", null, EndpointMissing: true);
         }
     }
 

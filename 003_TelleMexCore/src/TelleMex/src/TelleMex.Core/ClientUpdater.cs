@@ -113,7 +113,7 @@ public sealed class ClientUpdater
         VerifiedRelease? previous = Previous();
 
         InstallIndex index = InstallIndex.Load(IndexPath);
-        bool full = mode is ScanMode.Full || (mode is ScanMode.Auto && NeedsFullScan(index));
+        bool full = mode is ScanMode.Full or ScanMode.FullScan or ScanMode.Verify or ScanMode.Repair || (mode is ScanMode.Auto or ScanMode.Refresh && NeedsFullScan(index));
         LastScanMode = full ? ScanMode.Full : ScanMode.Quick;
         string label = full ? "Sprawdzanie integralnosci " : "Sprawdzanie ";
         List<ReleaseFile> changed = [];

@@ -478,7 +478,7 @@ public partial class MainWindow
         {
             mapLayers[key] = !mapLayers[key];
             PaintMarkers();
-            PostMap(new { layer = new { name = key, on = mapLayers[key] } });
+            PostMap(new { layer = new { key, on = mapLayers[key] } });
         });
         markerButtons[key] = chipButton;
         MapMarkerBar.Children.Add(chipButton);
@@ -535,7 +535,7 @@ public partial class MainWindow
     void MapZoomClick(object sender, RoutedEventArgs e)
     {
         if (sender is Button button && int.TryParse(button.Tag as string, out int delta))
-            PostMap(new { zoom = delta });
+            PostMap(new { zoomBy = delta });
     }
 
     void MapPanClick(object sender, RoutedEventArgs e)
@@ -551,7 +551,7 @@ public partial class MainWindow
             _ => (0, 0)
         };
         if (dx != 0 || dy != 0)
-            PostMap(new { pan = new { dx, dy } });
+            PostMap(new { nudge = new { x = dx, y = dy } });
     }
 
     /// <summary>
@@ -607,7 +607,7 @@ public partial class MainWindow
     {
         atlasFloor = Math.Clamp(z, 0, 15);
         PaintFloors();
-        PostMap(new { @goto = new { x, y, z = atlasFloor, zoom = 5 } });
+        PostMap(new { go = new { x, y, z = atlasFloor, zoom = 5 } });
     }
 
     void ShowMapLoading()
