@@ -243,7 +243,7 @@ public static class Casino
         app.MapPost("/api/casino/giveaways/{id:int}/enter", (HttpContext http, int id) => Run(http, state, default, p =>
         {
             var g = giveaways.FirstOrDefault(x => x.Id == id && x.EndsAt > DateTime.Now);
-            if (g is null) return Error("Ten giveaway już się zakończył.", 404);
+            if (g is null) return Error("Nie ma takiego giveawayu.", 404);
             return g.Entrants.Add(p.Me.Id) ? Results.Json(new { ok = true }) : Error("Już jesteś zapisany.");
         }));
 
@@ -322,7 +322,7 @@ public static class Casino
         return box.Items[^1];
     }
 
-    static double SurviveChance(int step) => Math.Max(0.3, 0.8 - 0.1 * step);
+    static double SurviveChance(int step) => Math.Max(0.3, Math.Round(0.8 - 0.1 * step, 2));
 
     static void Draw(BlackjackRound r, List<Card> hand) { hand.Add(r.Deck[^1]); r.Deck.RemoveAt(r.Deck.Count - 1); }
 

@@ -70,6 +70,57 @@ public static class Encyclopedia
         app.MapGet(Data + "{v}/systems/{name}.json", (string v, string name) => Json(v, systems[name]));
         app.MapGet(Data + "{v}/monsters/{id}.json", (string v, string id) => Json(v, monsters.FirstOrDefault(m => (string)m["id"]! == id)));
         app.MapGet("/mapa", () => Results.Content(MapPage(monsters), "text/html; charset=utf-8"));
+
+        var release = Path.GetFullPath(Path.Combine(app.Environment.ContentRootPath, app.Configuration["ClientRelease"] ?? ""));
+        if (Directory.Exists(release))
+            WriteThings(release, monsters.Select(m => (int)m["look"]!["type"]!).ToArray(), items.Select(i => (int)i["clientId"]!).ToArray());
+    }
+
+    // Stand-in Tibia.dat/Tibia.spr (8.60) put into the client release before Releases.Map signs it, so the launcher's
+    // wiki has sprites to draw: a disc for each monster look type (4 directions), a square for each item client id.
+    static void WriteThings(string folder, int[] lookTypes, int[] clientIds)
+    {
+        var sprites = new List<byte[]>();
+        ushort Sprite(int id, bool disc)
+        {
+            var body = new MemoryStream();
+            var pending = 0;
+            for (var y = 0; y < 32; y++)
+            {
+                var half = disc ? (int)Math.Sqrt(Math.Max(0, 144 - (y - 16) * (y - 16))) : Math.Abs(y - 16) < 11 ? 11 : 0;
+                if (half == 0) { pending += 32; continue; }
+                body.Write(BitConverter.GetBytes((ushort)(pending + 16 - half)));
+                body.Write(BitConverter.GetBytes((ushort)(2 * half)));
+                for (var i = 0; i < 2 * half; i++) body.Write([(byte)(id * 67), (byte)(id * 131), (byte)(id * 199)]);
+                pending = 16 - half;
+            }
+            sprites.Add([255, 0, 255, .. BitConverter.GetBytes((ushort)body.Length), .. body.ToArray()]);
+            return (ushort)sprites.Count;
+        }
+        using (var dat = new BinaryWriter(File.Create(Path.Combine(folder, "Tibia.dat"))))
+        {
+            dat.Write(0x4C2C7993u);
+            dat.Write((ushort)Math.Max(100, clientIds.Max()));
+            dat.Write((ushort)lookTypes.Max());
+            dat.Write(0u);
+            for (var id = 100; id <= clientIds.Max(); id++)
+            {
+                dat.Write([0xFF, 1, 1, 1, 1, 1, 1, 1]);
+                dat.Write(clientIds.Contains(id) ? Sprite(id, false) : (ushort)0);
+            }
+            for (var id = 1; id <= lookTypes.Max(); id++)
+            {
+                dat.Write([0xFF, 1, 1, 1, 4, 1, 1, 1]);
+                var sprite = lookTypes.Contains(id) ? Sprite(id, true) : (ushort)0;
+                for (var direction = 0; direction < 4; direction++) dat.Write(sprite);
+            }
+        }
+        using var spr = new BinaryWriter(File.Create(Path.Combine(folder, "Tibia.spr")));
+        spr.Write(0x4C220594u);
+        spr.Write((ushort)sprites.Count);
+        var offset = 6 + 4 * sprites.Count;
+        foreach (var sprite in sprites) { spr.Write(offset); offset += sprite.Length; }
+        foreach (var sprite in sprites) spr.Write(sprite);
     }
 
     static IEnumerable<string> Droppers(JsonNode[] monsters, int itemId) =>

@@ -144,6 +144,22 @@ public class ClientReleaseJobTests
     }
 
     [Fact]
+    public async Task A_large_file_is_downloaded_in_parallel_ranges()
+    {
+        using var fx = new ReleaseFixture();
+        byte[] bytes = Encoding.UTF8.GetBytes("0123456789");
+        var file = new ReleaseFile("big.pak", bytes.Length, ReleaseFixture.Sha(bytes));
+        fx.Server.Files["/client/objects/" + file.Sha256] = bytes;
+
+        using var client = new ReleaseClient(ReleaseFixture.Base, fx.PublicPem, fx.Server) { ChunkSize = 4, ParallelThreshold = 8, Connections = 2 };
+        string final = await client.DownloadAsync(file, Path.Combine(fx.Root, "cache"), null, default);
+
+        Assert.Equal(bytes, File.ReadAllBytes(final));
+        Assert.Equal(3, fx.Server.Requests.Count);
+        Assert.False(File.Exists(final + ".chunks.done"));
+    }
+
+    [Fact]
     public async Task The_installed_client_is_launched_with_locale_and_environment()
     {
         if (OperatingSystem.IsWindows()) return;

@@ -35,6 +35,8 @@ public partial class MainWindow : Window
         }
     }
 
+    private struct LanguageScope { public string language; }
+
     private static void Assign(FeaturedPost post, TextBlock tag, TextBlock title, TextBlock body, ref LanguageScope scope)
     {
         tag.Text = post.Tag(scope.language);

@@ -20,7 +20,7 @@ public partial class MainWindow
 {
     // --- preview mode ---
 
-    public void PreviewCharacters(bool form)
+    public void PreviewCharacters(bool form = false)
     {
         LoginPanel.Visibility = Visibility.Collapsed;
         AccountPanel.Visibility = Visibility.Visible;

@@ -90,9 +90,9 @@ public partial class MainWindow : Window
 
     private static void ValidateConfig(Config c)
     {
-        Uri(nameof(c.ManifestBaseUrl), c.ManifestBaseUrl);
-        Uri(nameof(c.FeedUrl), c.FeedUrl);
-        Uri(nameof(c.PortalUrl), c.PortalUrl);
+        RequireHttpUrl(nameof(c.ManifestBaseUrl), c.ManifestBaseUrl);
+        RequireHttpUrl(nameof(c.FeedUrl), c.FeedUrl);
+        RequireHttpUrl(nameof(c.PortalUrl), c.PortalUrl);
     }
 
     private void ConfigureAdaptiveOverlays()

@@ -237,6 +237,7 @@ public sealed class ReleaseClient : IDisposable
             throw;
         }
         Report(true);
+        handle.Dispose(); await log.DisposeAsync();
         if (!await ManifestSecurity.MatchesAsync(data, entry, ct))
         {
             DeleteChunked(final);

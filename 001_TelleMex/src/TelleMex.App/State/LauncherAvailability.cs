@@ -9,14 +9,18 @@ namespace TelleMex.App.State;
    while a valid install and session exist.
 ---------------------------------------------------------------*/
 
+/// <summary>Whether the user has a valid launcher session.</summary>
 public enum SessionReadiness { Unknown, Guest, Authenticated, Expired }
+/// <summary>What the installation looks like from a structural point of view.</summary>
 public enum InstallationReadiness { Unknown, Missing, UpdateRequired, Ready, Failed }
+/// <summary>What the launcher is doing right now (background activity).</summary>
 public enum LauncherOperation
 {
     Idle, Checking, Downloading, Verifying, Installing,
     Launching, GameRunning, Failed, Cancelled
 }
 
+/// <summary>The single action the main play button should offer the user.</summary>
 public enum PrimaryAction { Login, Install, Update, Play, Retry, Progress, GameRunning }
 
 /// <summary>Resolved, immutable view of what the UI may show/enable.</summary>

@@ -16,10 +16,8 @@ using TelleMex.Core;
 using TelleMex.App.Diagnostics;
 using TelleMex.App.Navigation;
 using TelleMex.App.Services;
-using TelleMex.App.Social;
 using TelleMex.App.State;
 using TelleMex.App.Starter;
-using TelleMex.App.Theming;
 
 namespace TelleMex.App;
 
@@ -401,10 +399,10 @@ public partial class MainWindow : System.Windows.Window
         }
     }
     private void NavigateMain(TelleMex.App.Navigation.LauncherRoute route,
-        FrameworkElement view, Button nav, Action? beforeShow = null)
+        FrameworkElement view, Button nav, Action? hideOverlays = null)
     {
         router.Navigate(route, recordPrevious: true);
-        SwitchMainView(view, beforeShow);
+        SwitchMainView(view, hideOverlays);
         SetNavActive(nav);
     }
     private void SetNavActive(Button? btn)
