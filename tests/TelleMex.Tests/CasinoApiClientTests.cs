@@ -9,14 +9,6 @@ public class CasinoApiClientTests
 {
     private const string Root = "http://127.0.0.1:5000";
 
-    private sealed class MemoryStore : ITokenStore
-    {
-        private string? value;
-        public string? Load() => value;
-        public void Save(string token) => value = token;
-        public void Clear() => value = null;
-    }
-
     private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> reply) : HttpMessageHandler
     {
         public readonly List<(string Method, string Url, string? Auth, string? Body)> Seen = [];
@@ -35,7 +27,7 @@ public class CasinoApiClientTests
     private static async Task<AuthService> SignedInAsync()
     {
         var login = new Handler(_ => Json(HttpStatusCode.OK, """{"ok":true,"token":"tok-42","account":{"name":"Gracz"}}"""));
-        var auth = new AuthService(new Uri(Root), new MemoryStore(), login);
+        var auth = new AuthService(new Uri(Root), new MemoryTokenStore(), login);
         Assert.True((await auth.LoginAsync("gracz@example.com", "haslo", false)).Ok);
         return auth;
     }

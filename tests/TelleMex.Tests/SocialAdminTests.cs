@@ -9,14 +9,6 @@ public class SocialAdminTests
 {
     private const string Root = "http://127.0.0.1:5000";
 
-    private sealed class MemoryStore : ITokenStore
-    {
-        private string? value;
-        public string? Load() => value;
-        public void Save(string token) => value = token;
-        public void Clear() => value = null;
-    }
-
     /// <summary>Answers each /api/launcher/&lt;name&gt; with the JSON given for that path and records what was sent.</summary>
     private sealed class Portal(Dictionary<string, (HttpStatusCode Status, string Json)> replies) : HttpMessageHandler
     {
@@ -37,7 +29,7 @@ public class SocialAdminTests
 
     private static async Task<AuthService> SignedInAsync(Portal portal)
     {
-        var auth = new AuthService(new Uri(Root), new MemoryStore(), portal);
+        var auth = new AuthService(new Uri(Root), new MemoryTokenStore(), portal);
         Assert.True((await auth.LoginAsync("admin@example.com", "haslo", false)).Ok);
         return auth;
     }
