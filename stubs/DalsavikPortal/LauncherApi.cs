@@ -69,11 +69,11 @@ public static partial class LauncherApi
         return c;
     }
 
-    static object CharacterJson(Character c) => new
+    static object CharacterJson(string origin, Character c) => new
     {
         id = c.Id, name = c.Name, level = c.Level, vocation = c.Vocation, looktype = c.LookType,
         head = c.Head, body = c.Body, legs = c.Legs, feet = c.Feet, addons = c.Addons, mount = c.Mount,
-        outfitUrl = $"/api/appearance?kind=outfit&id={c.LookType}&head={c.Head}&body={c.Body}&legs={c.Legs}&feet={c.Feet}&addons={c.Addons}",
+        outfitUrl = $"{origin}/api/appearance?kind=outfit&id={c.LookType}&head={c.Head}&body={c.Body}&legs={c.Legs}&feet={c.Feet}&addons={c.Addons}",
         maglevel = c.MagLevel, skillFist = c.Skills.Fist, skillClub = c.Skills.Club, skillSword = c.Skills.Sword,
         skillAxe = c.Skills.Axe, skillDist = c.Skills.Dist, skillShielding = c.Skills.Shielding, skillFishing = c.Skills.Fishing,
     };
@@ -105,7 +105,7 @@ public static partial class LauncherApi
     {
         ["ok"] = true,
         ["account"] = new { name = a.Name, isAdmin = a.IsAdmin, type = a.Type },
-        ["characters"] = c.State.CharactersOf(a).Select(CharacterJson),
+        ["characters"] = c.State.CharactersOf(a).Select(ch => CharacterJson(c.Origin, ch)),
         ["mountReward"] = MountJson(c.State, a),
         ["wheel"] = WheelJson(c.State, a),
         ["referral"] = a.ReferralCode is null ? null : new
@@ -133,7 +133,7 @@ public static partial class LauncherApi
                 isPremium = a.PremiumDays > 0, isOnline = c.State.IsOnline(a), isOwn = a == c.Me, privacy = a.Privacy,
                 premiumDays = a.PremiumDays,
                 achievements = a.Achievements.Select(x => new { id = x.Id, name = x.Name, description = x.Description, iconUrl = (string?)null, unlockedAt = x.UnlockedAt }),
-                characters = chars.Select(CharacterJson),
+                characters = chars.Select(ch => CharacterJson(c.Origin, ch)),
             },
         };
     }
@@ -338,7 +338,7 @@ public static partial class LauncherApi
             if (!s.Devices.TryGetValue(c.Str("deviceToken"), out var device) || device.ExpiresAt < DateTimeOffset.UtcNow) return Fail(403, "Urzadzenie niepotwierdzone.");
             if (!Regex.IsMatch(requestId, "^[0-9a-fA-F]{32}$")) return Fail(400, "Nieprawidlowy identyfikator zadania.");
             var ch = characterId is null ? null : c.MyCharacter(characterId.Value);
-            if (characterId != null && ch is null) return Fail(404, "Nie znaleziono postaci.");
+            if (characterId != null && ch is null) return Fail(403, "Nie znaleziono postaci."); // 404 would read as "portal does not support"
             var required = ch?.RequiredEdition ?? c.Me.RequiredEdition;
             if (edition != required) return Fail(403, "Wymagana wersja launchera: " + required + ".");
             if (edition == "beta" && !s.LauncherAllowed(c.Me)) return Fail(403, "To konto nie jest na whiteliscie bety.");

@@ -17,7 +17,7 @@ public sealed class FakeServer : HttpMessageHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         string body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
-        Requests.Add((request, body));
+        lock (Requests) Requests.Add((request, body));
         if (Api?.Invoke(request, body) is { } answer) return answer;
         if (!Files.TryGetValue(request.RequestUri!.AbsolutePath, out var bytes)) return new HttpResponseMessage(HttpStatusCode.NotFound);
         if (request.Headers.Range?.Ranges.FirstOrDefault() is { From: { } from } range)

@@ -44,7 +44,7 @@ public partial class MainWindow : System.Windows.Window
     {
         var options=new InstallOptionsWindow(root,preferences.AutoUpdate,preferences.Language??"pl"){Owner=this};
         if(options.ShowDialog()!=true)return false;
-        preferences=options.Selected;
+        preferences=preferences with{ClientDirectory=options.Selected.ClientDirectory,AutoUpdate=options.Selected.AutoUpdate};
         preferences.Save();
         root=preferences.ClientDirectory;
         updater=new(root,releases,publicKey,config.LauncherVersion);
