@@ -128,7 +128,7 @@ public static class ApngFrames
         return result;
     }
 
-    private static byte[] Chunk(string type, byte[] payload)
+    internal static byte[] Chunk(string type, byte[] payload)
     {
         var typeBytes = Encoding.ASCII.GetBytes(type);
         var chunk = new byte[12 + payload.Length];
