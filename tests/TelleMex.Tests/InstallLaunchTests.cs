@@ -109,6 +109,15 @@ public class InstallLaunchTests
     }
 
     [Fact]
+    public void The_installer_started_without_a_folder_prints_its_refusal_and_exits_non_zero()
+    {
+        using var installer = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "TelleMex.Installer.dll")]) { RedirectStandardError = true })!;
+        Assert.Equal("Podaj folder klienta: TelleMex.Installer <folder> [--auto-update false]", installer.StandardError.ReadToEnd().Trim());
+        installer.WaitForExit();
+        Assert.Equal(1, installer.ExitCode);
+    }
+
+    [Fact]
     public async Task The_installer_extracts_its_bundle_and_starts_the_launcher_with_the_folder()
     {
         using var fx = new ReleaseFixture();

@@ -205,7 +205,6 @@ public partial class MainWindow : Window
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 image.UriSource = auth.AppearanceUri(profile.AvatarUrl);
                 image.EndInit();
-                image.Freeze();
                 HeaderAvatarBrush.ImageSource = image;
                 RightAvatarBrush.ImageSource = image;
             }

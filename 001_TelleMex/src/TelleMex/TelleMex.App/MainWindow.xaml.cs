@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             {
                 // zmiana e-maila wymaga ponownego logowania
                 try { await auth.LogoutAsync(); } catch (Exception ex) { Log(ex); }
-                AccountManageHost.Visibility = System.Windows.Visibility.Collapsed;
+                RefreshFeed(btn, new RoutedEventArgs());
                 UpdateAuthUi();
                 QuickEmail.Text = email;
                 QuickStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(111,191,143));
