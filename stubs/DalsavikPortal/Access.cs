@@ -130,12 +130,12 @@ public static partial class LauncherApi
             var grant = SetGrant(s, a.Id, "active", c.Str("reason"), c.Bool("launcherAccess"), c.Bool("gameAccess"), c.LongOrNull("validFrom"), c.LongOrNull("expiresAt"));
             return Ok(new { ok = true, result = new { grant = GrantJson(grant) } });
         }, admin: true);
-        foreach (var (action, from, to) in new[] { ("revoke", "", "revoked"), ("suspend", "active", "suspended"), ("restore", "suspended", "active") })
+        foreach (var (action, from, to) in new[] { ("revoke", "", "revoked"), ("suspend", "active", "suspended"), ("restore", "suspended,revoked", "active") })
             Api(app, s, "admin/whitelist/" + action, c =>
             {
                 if (s.Grants.FirstOrDefault(g => g.AccountId == c.Int("accountId")) is not { } g) return Fail(404, "To konto nie ma wpisu na whiteliscie.", "grant_not_found");
                 if (Stale(c, g.RowVersion) is { } stale) return stale;
-                if (from != "" && g.Status != from) return Fail(409, "Wpis ma status " + g.Status + ".", "invalid_status");
+                if (from != "" && !from.Split(',').Contains(g.Status)) return Fail(409, "Wpis ma status " + g.Status + ".", "invalid_status");
                 return Ok(new { ok = true, result = new { grant = GrantJson(SetGrant(s, g.AccountId, to, c.Str("reason"))) } });
             }, admin: true);
 

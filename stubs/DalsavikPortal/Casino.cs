@@ -130,7 +130,7 @@ public static class Casino
                 var id = PortalState.NewToken();
                 if (HandValue(r.Player) < 21) { blackjack[id] = r; return BlackjackJson(p, id, r, "playing", false, 0); }
                 // Natural 21: paid 3:2, or a push against the dealer's own blackjack.
-                if (HandValue(r.Dealer) == 21) { p.Me.Coins += bet; return BlackjackJson(p, id, r, "complete", false, 0); }
+                if (HandValue(r.Dealer) == 21) { p.Me.Coins += bet; return BlackjackJson(p, id, r, "push", false, 0); }
                 p.Me.Coins += bet + bet * 3 / 2;
                 return BlackjackJson(p, id, r, "player_blackjack", true, bet * 3 / 2);
             }

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using TelleMex;
+using TelleMex.App.Services;
 using TelleMex.Core;
 
 namespace TelleMex.Tests;
@@ -28,7 +29,7 @@ public sealed class PortalStandIn : IDisposable
         string portal = Path.Combine(repo, "stubs", "DalsavikPortal");
         server = Process.Start(new ProcessStartInfo("dotnet")
         {
-            ArgumentList = { Path.Combine(portal, "bin", configuration, "net10.0", "DalsavikPortal.dll"), "--urls", Root.AbsoluteUri.TrimEnd('/') },
+            ArgumentList = { Path.Combine(portal, "bin", configuration, "net10.0", "DalsavikPortal.dll"), "--urls", Root.AbsoluteUri.TrimEnd('/'), "--LoginPort", "0" },
             WorkingDirectory = portal, RedirectStandardOutput = true, RedirectStandardError = true
         })!;
         server.OutputDataReceived += (_, _) => { };
@@ -79,11 +80,14 @@ public class PortalStandInTests(PortalStandIn portal) : IClassFixture<PortalStan
         var updater = new ClientUpdater(client, new ReleaseClient(new Uri(portal.Root, "release/client/"), portal.PublicPem), portal.PublicPem);
         await updater.InstallAsync(await updater.CheckAsync());
         Assert.False((await updater.CheckAsync()).NeedsUpdate);
-        string exe = OperatingSystem.IsWindows() ? "DalsavikClient.exe" : "DalsavikClient";
+        string exe = Path.Combine(client, OperatingSystem.IsWindows() ? "otclient.exe" : "otclient");
         if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(Path.Combine(client, exe), File.GetUnixFileMode(Path.Combine(client, exe)) | UnixFileMode.UserExecute);
+            File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute);
+        Assert.True(ClientLaunchSession.ClientSupportsHandshake(exe));
 
-        using Process game = await updater.LaunchAsync(environment: new Dictionary<string, string> { ["DALSAVIK_ACCOUNT"] = "Gracz" });
+        using var session = new ClientLaunchSession();
+        using Process game = await updater.LaunchAsync(environment: new Dictionary<string, string> { ["DALSAVIK_ACCOUNT"] = "Gracz", ["DALSAVIK_LAUNCH_PIPE"] = session.PipeName });
+        await session.AuthenticateAsync(game, _ => Task.FromResult(true), CancellationToken.None, "permit-123");
         await Task.Delay(500);
         Assert.False(game.HasExited);
         game.Kill();

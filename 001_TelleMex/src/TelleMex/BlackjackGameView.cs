@@ -218,7 +218,7 @@ public sealed class BlackjackGameView : CasinoGameBase
 			activeRoundId = jsonNode?["roundId"]?.GetValue<string>();
 			ApplyState(jsonNode);
 			state = jsonNode?["state"]?.GetValue<string>();
-			bool flag = state == "player_bust" || state == "player_blackjack" || state == "complete";
+			bool flag = state == "player_bust" || state == "player_blackjack" || state == "complete" || state == "push";
 			SetGameButtons(!flag);
 			if (flag)
 			{
