@@ -103,4 +103,17 @@ public class PortalStandInTests(PortalStandIn portal) : IClassFixture<PortalStan
 
         Assert.True(submission!.Fresh);
     }
+
+    [Fact]
+    public async Task The_encyclopedia_serves_the_systems_of_the_achievement_talent_echo_and_forge_tabs()
+    {
+        using var http = new HttpClient();
+        var session = await EncyclopediaClient.OpenAsync(new HttpEncyclopediaStore(http, portal.Root), "portal", default);
+        foreach (var (system, list) in new[] { ("achievements", "achievements"), ("talents", "vocations"), ("echoRaids", "zones"), ("rarity", "chances"), ("sets", "sets") })
+        {
+            Assert.True(session.Index.Systems.GetValueOrDefault(system), system);
+            using var document = await session.SystemAsync(system, default);
+            Assert.NotEmpty(document.RootElement.GetProperty(list).EnumerateArray());
+        }
+    }
 }

@@ -199,7 +199,7 @@ public partial class MainWindow : Window
             }
             case "tab-achievements":
             {
-                return await SystemRowsAsync("achievements", "achievements", element => new WikiBookRow("ach:" + Text(element, "key"), Named(element, "name"), $"{Named(element, "title")} · {Named(element, "category")} · +{Int(element, "maxHp") ?? 0} HP · +{Int(element, "maxMana") ?? 0} MP", null, null));
+                return await SystemRowsAsync("achievements", "achievements", element => new WikiBookRow("ach:" + Text(element, "id"), Named(element, "name"), $"{Named(element, "title")} · {Named(element, "category")} · +{Int(element, "maxHp") ?? 0} HP · +{Int(element, "maxMana") ?? 0} MP", null, null));
             }
             case "tab-talents":
             {

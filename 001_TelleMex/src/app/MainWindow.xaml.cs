@@ -63,7 +63,7 @@ public partial class MainWindow : Window
                 MapWebView.CoreWebView2.WebMessageReceived += (_, args) =>
                 {
                     string raw;
-                    try { raw = args.TryGetWebMessageAsString(); } catch { return; }
+                    try { raw = args.WebMessageAsJson; } catch { return; }
                     _ = Dispatcher.InvokeAsync(() => ApplyAtlasPosition(raw));
                 };
                 MapWebView.CoreWebView2.NavigationCompleted += (_, args) =>
