@@ -115,7 +115,14 @@ public sealed class CrashGameView : CasinoGameBase
                 if (j["recent"]?.AsArray() is { } arr) foreach (var r in arr.Take(10)) AddHistory(r);
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Dispatcher.InvokeAsync(() =>
+            {
+                resultLbl.Text = "Błąd: " + ex.Message;
+                resultLbl.Foreground = CasinoHub.BrRed;
+            });
+        }
     }
 
     private async Task PlayAsync()

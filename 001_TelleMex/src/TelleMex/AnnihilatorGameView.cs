@@ -12,7 +12,7 @@ namespace TelleMex.App;
 public sealed class AnnihilatorGameView : CasinoGameBase
 {
     private int balance;
-    private int minBet = 10, maxBet = 500, bet = 50;
+    private int minBet = 10, maxBet = 500, bet = 50, roundBet;
     private bool busy;
     private string? activeRoundId;
 
@@ -95,7 +95,14 @@ public sealed class AnnihilatorGameView : CasinoGameBase
                 statusLbl.Text = "Postaw zakład i kliknij Start";
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _ = Dispatcher.InvokeAsync(() =>
+            {
+                statusLbl.Text = "Błąd: " + ex.Message;
+                statusLbl.Foreground = CasinoHub.BrRed;
+            });
+        }
     }
 
     private async Task StartAsync()
@@ -119,6 +126,7 @@ public sealed class AnnihilatorGameView : CasinoGameBase
                 return;
             }
             activeRoundId = r?["roundId"]?.GetValue<string>();
+            roundBet = bet;
             ApplyState(r);
             SetActionBtns(true);
         }
@@ -171,7 +179,7 @@ public sealed class AnnihilatorGameView : CasinoGameBase
                     balanceLbl.Text = $"{balance:N0} TC";
                     SetEnabled(startBtn, true);
                     historyPanel.Children.Insert(0, HistoryItem(won ? "Cashout" : "Zannihilowany",
-                        won ? $"+{winAmt}" : $"-{bet}", won));
+                        won ? $"+{winAmt}" : $"-{roundBet}", won));
                     while (historyPanel.Children.Count > 15)
                         historyPanel.Children.RemoveAt(historyPanel.Children.Count - 1);
                 });

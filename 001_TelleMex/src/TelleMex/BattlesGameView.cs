@@ -48,8 +48,8 @@ public sealed class BattlesGameView : CasinoGameBase
         try
         {
             var data = await Api.GetAsync("/api/battles");
-            balance = (int?)data?["balance"] ?? 0;
-            var arr = data?["battles"]?.AsArray() ?? data?.AsArray();
+            balance = (int?)(data as JsonObject)?["balance"] ?? 0;
+            var arr = (data as JsonObject)?["battles"]?.AsArray() ?? data as JsonArray;
             if (arr is null) return;
 
             _ = Dispatcher.InvokeAsync(() =>
@@ -71,7 +71,14 @@ public sealed class BattlesGameView : CasinoGameBase
                     battlesPanel.Children.Add(new TextBlock { Text = "Brak aktywnych bitew.", Foreground = CasinoHub.BrMuted, Margin = new Thickness(0, 8, 0, 0) });
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _ = Dispatcher.InvokeAsync(() =>
+            {
+                resultLbl.Text = "Błąd: " + ex.Message;
+                resultLbl.Foreground = CasinoHub.BrRed;
+            });
+        }
     }
 
     private Border BuildBattleRow(int id, string name, int cost, int cur, int max)

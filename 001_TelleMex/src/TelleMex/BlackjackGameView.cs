@@ -15,6 +15,8 @@ public sealed class BlackjackGameView : CasinoGameBase
 
 	private int bet = 50;
 
+	private int roundBet;
+
 	private TextBlock balanceLbl = new TextBlock();
 
 	private TextBlock statusLbl = new TextBlock();
@@ -186,8 +188,9 @@ public sealed class BlackjackGameView : CasinoGameBase
 				});
 			}
 		}
-		catch
+		catch (Exception ex)
 		{
+			base.Dispatcher.InvokeAsync(() => statusLbl.Text = "Błąd: " + ex.Message);
 		}
 	}
 
@@ -216,6 +219,7 @@ public sealed class BlackjackGameView : CasinoGameBase
 				return;
 			}
 			activeRoundId = jsonNode?["roundId"]?.GetValue<string>();
+			roundBet = bet;
 			ApplyState(jsonNode);
 			state = jsonNode?["state"]?.GetValue<string>();
 			bool flag = state == "player_bust" || state == "player_blackjack" || state == "complete" || state == "push";
@@ -259,6 +263,10 @@ public sealed class BlackjackGameView : CasinoGameBase
 			{
 				base.Dispatcher.InvokeAsync(() => statusLbl.Text = err.GetValue<string>());
 				return;
+			}
+			if (action == "double")
+			{
+				roundBet *= 2;
 			}
 			ApplyState(jsonNode);
 			state = jsonNode?["state"]?.GetValue<string>();
@@ -315,10 +323,10 @@ public sealed class BlackjackGameView : CasinoGameBase
 		base.Dispatcher.InvokeAsync(delegate
 		{
 			statusLbl.Text = msg;
-			statusLbl.Foreground = (won ? CasinoHub.BrGreen : CasinoHub.BrRed);
+			statusLbl.Foreground = (won ? CasinoHub.BrGreen : state == "push" ? CasinoHub.BrMuted : CasinoHub.BrRed);
 			balanceLbl.Text = $"{balance:N0} TC";
 			SetEnabled(dealBtn, on: true);
-			historyPanel.Children.Insert(0, HistoryItem(state ?? "?", won ? $"+{winAmt}" : $"-{bet}", won));
+			historyPanel.Children.Insert(0, HistoryItem(state ?? "?", won ? $"+{winAmt}" : state == "push" ? "±0" : $"-{roundBet}", won || state == "push"));
 			while (historyPanel.Children.Count > 15)
 			{
 				historyPanel.Children.RemoveAt(historyPanel.Children.Count - 1);

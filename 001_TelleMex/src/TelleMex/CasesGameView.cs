@@ -103,8 +103,8 @@ public sealed class CasesGameView : CasinoGameBase
 		try
 		{
 			JsonNode jsonNode = await Api.GetAsync("/api/loot-boxes");
-			balance = jsonNode?["balance"]?.GetValue<int>() ?? 0;
-			JsonArray arr = jsonNode?["cases"]?.AsArray() ?? jsonNode?.AsArray();
+			balance = (jsonNode as JsonObject)?["balance"]?.GetValue<int>() ?? 0;
+			JsonArray arr = (jsonNode as JsonObject)?["cases"]?.AsArray() ?? jsonNode as JsonArray;
 			if (arr == null)
 			{
 				return;
@@ -124,8 +124,13 @@ public sealed class CasesGameView : CasinoGameBase
 				}
 			});
 		}
-		catch
+		catch (Exception ex)
 		{
+			base.Dispatcher.InvokeAsync(delegate
+			{
+				resultLbl.Text = "Błąd: " + ex.Message;
+				resultLbl.Foreground = CasinoHub.BrRed;
+			});
 		}
 	}
 

@@ -159,8 +159,11 @@ public static class DeviceInfo
             .ToArray();
 
         var machineGuid =
-            Safe(() => Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")
-                ?.GetValue("MachineGuid") as string);
+            Safe(() =>
+            {
+                using var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+                return key?.GetValue("MachineGuid") as string;
+            });
 
         var systemDiskSerial = SystemDiskSerial();
         var smbios = Clean(Text(product, "UUID"));
@@ -241,7 +244,7 @@ public static class DeviceInfo
     // real values trimmed, so the hash stays stable across reads.
     static readonly string[] Placeholders =
     [
-        "TO BE FILLED BY O.E.M.", "DEFAULT STRING", "NONE", "N/A", "0", "SYSTEM SERIAL NUMBER",
+        "TO BE FILLED BY O.E.M", "DEFAULT STRING", "NONE", "N/A", "0", "SYSTEM SERIAL NUMBER",
         "NOT APPLICABLE", "FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF", "00000000-0000-0000-0000-000000000000",
         "BASE BOARD SERIAL NUMBER",
     ];
@@ -260,7 +263,8 @@ public static class DeviceInfo
         {
             using var searcher = new ManagementObjectSearcher(query)
                 { Options = { Timeout = TimeSpan.FromSeconds(8) } };
-            return searcher.Get().Cast<System.Management.ManagementBaseObject>().ToList();
+            using var results = searcher.Get();
+            return results.Cast<System.Management.ManagementBaseObject>().ToList();
         }) ?? [];
     }
 

@@ -102,7 +102,7 @@ public sealed class DiceGameView : CasinoGameBase
                 var cl=d["recent"]?.AsArray();
                 if (cl!=null) foreach (var r in cl.Take(10)) AddHistory(r);
             });
-        } catch { }
+        } catch (Exception ex) { _ = Dispatcher.InvokeAsync(()=>statusLbl.Text="Błąd: "+ex.Message); }
     }
 
     async Task RollAsync() {

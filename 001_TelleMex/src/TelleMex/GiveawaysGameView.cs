@@ -37,8 +37,8 @@ public sealed class GiveawaysGameView : CasinoGameBase
     async Task LoadAsync() {
         try {
             var d = await Api.GetAsync("/api/casino/giveaways") ?? await Api.GetAsync("/api/giveaways");
-            balance = d?["balance"]?.GetValue<int>()??0;
-            var arr = d?["giveaways"]?.AsArray() ?? d?.AsArray();
+            balance = (d as JsonObject)?["balance"]?.GetValue<int>()??0;
+            var arr = (d as JsonObject)?["giveaways"]?.AsArray() ?? d as JsonArray;
             if (arr==null) return;
             _ = Dispatcher.InvokeAsync(() => {
                 balanceLbl.Text=$"{balance:N0} TC";
@@ -55,7 +55,7 @@ public sealed class GiveawaysGameView : CasinoGameBase
                 }
                 if (!any) giveawaysPanel.Children.Add(new TextBlock { Text="Brak aktywnych giveawayów.", Foreground=CasinoHub.BrMuted, Margin=new Thickness(0,8,0,0) });
             });
-        } catch { }
+        } catch (Exception ex) { _ = Dispatcher.InvokeAsync(()=>{resultLbl.Text="Błąd: "+ex.Message;resultLbl.Foreground=CasinoHub.BrRed;}); }
     }
 
     Border BuildGiveawayRow(int id, string name, int prize, string endsAt, bool entered) {

@@ -97,7 +97,10 @@ public sealed class GoalGameView : CasinoGameBase
                 balanceLbl.Text = $"{balance:N0} TC";
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Dispatcher.InvokeAsync(() => { resultLbl.Text = $"Błąd: {ex.Message}"; resultLbl.Foreground = BrRed; });
+        }
     }
 
     async System.Threading.Tasks.Task PlayAsync(string choice)

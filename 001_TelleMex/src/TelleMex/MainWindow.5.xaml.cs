@@ -230,7 +230,7 @@ public partial class MainWindow : Window
 
     private void ChatInputKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) SendChatMessageClick(sender, e);
+        if (e.Key == Key.Enter && SendChatButton.IsEnabled) SendChatMessageClick(sender, e);
     }
 
     private async Task BuildGuildSocialSectionAsync()

@@ -117,7 +117,7 @@ public partial class MainWindow
                 var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
                 if (!string.IsNullOrEmpty(ch.OutfitUrl) || ch.LookType > 0)
                 {
-                    var outUrl = ch.OutfitUrl ?? auth.AppearanceUri("/api/appearance?kind=outfit&id=" + ch.LookType).AbsoluteUri;
+                    var outUrl = auth.AppearanceUri(string.IsNullOrEmpty(ch.OutfitUrl) ? "/api/appearance?kind=outfit&id=" + ch.LookType : ch.OutfitUrl).AbsoluteUri;
                     var outfitPin = new ApngImage { Width = 32, Height = 32, SourceUrl = outUrl };
                     outfitPin.SetValue(DockPanel.DockProperty, Dock.Left);
                     outfitPin.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 8, 0));

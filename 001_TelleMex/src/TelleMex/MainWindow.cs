@@ -129,6 +129,7 @@ const string AtlasScript =
 bool atlasReady, mapWebViewReady, mapScriptReady, mapHooksReady, mapLoading;
 bool encyclopediaLoaded, encyclopediaSettled;
 int wikiTicket;
+readonly SemaphoreSlim wikiDetailGate = new(1, 1);
 string selectedMonster;
 string selectedSpot;
 string selectedTask;

@@ -330,38 +330,47 @@ public partial class MainWindow : Window
 
     private async Task PaintWikiDetailAsync()
     {
-        WikiDetail.Children.Clear();
-
-        if (wikiSession == null || wikiSelected == null)
+        // One paint at a time: a later pick waits, so two paints never fill the panel together.
+        await wikiDetailGate.WaitAsync();
+        try
         {
-            WikiDetail.Children.Add(Muted(UiText.T("Wybierz wpis z listy po lewej")));
-            return;
+            WikiDetail.Children.Clear();
+
+            if (wikiSession == null || wikiSelected == null)
+            {
+                WikiDetail.Children.Add(Muted(UiText.T("Wybierz wpis z listy po lewej")));
+                return;
+            }
+
+            string selected = wikiSelected;
+
+            if (selected.StartsWith("monster:", StringComparison.Ordinal))
+            {
+                using JsonDocument monster = await wikiSession.MonsterAsync(selected[8..], closing.Token);
+                FillMonsterDetail(monster.RootElement);
+                return;
+            }
+
+            if (selected.StartsWith("item:", StringComparison.Ordinal) && int.TryParse(selected[5..], out int itemId))
+            {
+                await FillItemDetailAsync(itemId);
+                return;
+            }
+
+            if (selected.StartsWith("task:", StringComparison.Ordinal))
+            {
+                await FillTaskDetailAsync(selected[5..]);
+                return;
+            }
+
+            if (wikiKind is "tab-quests" or "tab-achievements" or "tab-talents" or "tab-echo" or "tab-forge")
+            {
+                await FillSystemDetailAsync(selected);
+            }
         }
-
-        string selected = wikiSelected;
-
-        if (selected.StartsWith("monster:", StringComparison.Ordinal))
+        finally
         {
-            using JsonDocument monster = await wikiSession.MonsterAsync(selected[8..], closing.Token);
-            FillMonsterDetail(monster.RootElement);
-            return;
-        }
-
-        if (selected.StartsWith("item:", StringComparison.Ordinal) && int.TryParse(selected[5..], out int itemId))
-        {
-            await FillItemDetailAsync(itemId);
-            return;
-        }
-
-        if (selected.StartsWith("task:", StringComparison.Ordinal))
-        {
-            await FillTaskDetailAsync(selected[5..]);
-            return;
-        }
-
-        if (wikiKind is "tab-quests" or "tab-achievements" or "tab-talents" or "tab-echo" or "tab-forge")
-        {
-            await FillSystemDetailAsync(selected);
+            wikiDetailGate.Release();
         }
     }
 

@@ -132,7 +132,10 @@ public sealed class RouletteGameView : CasinoGameBase
                 }
             });
         }
-        catch { }
+        catch (Exception ex)
+        {
+            Dispatcher.InvokeAsync(() => { resultLbl.Text = $"Błąd: {ex.Message}"; resultLbl.Foreground = BrRed; });
+        }
     }
 
     async System.Threading.Tasks.Task PlayAsync(string choice)

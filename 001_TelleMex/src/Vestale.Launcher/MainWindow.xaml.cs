@@ -184,7 +184,7 @@ public partial class MainWindow
                         {
                             Width = 32,
                             Height = 32,
-                            SourceUrl = ch.OutfitUrl ?? auth.AppearanceUri("/api/appearance?kind=outfit&id=" + ch.LookType).AbsoluteUri
+                            SourceUrl = auth.AppearanceUri(string.IsNullOrEmpty(ch.OutfitUrl) ? "/api/appearance?kind=outfit&id=" + ch.LookType : ch.OutfitUrl).AbsoluteUri
                         };
                         outfit.SetValue(DockPanel.DockProperty, Dock.Left);
                         outfit.SetValue(MarginProperty, new Thickness(0, 0, 8, 0));
@@ -312,7 +312,12 @@ public partial class MainWindow
             }
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { Log(ex); }
+        catch (Exception ex)
+        {
+            Log(ex);
+            profileStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            profileStatus.Text = UiText.T("Nie można połączyć z serwerem");
+        }
         finally
         {
             btn.IsEnabled = true;

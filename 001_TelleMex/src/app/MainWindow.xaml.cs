@@ -37,9 +37,13 @@ public partial class MainWindow : Window
             // a few passes until the control has a real width.
             for (var tick = 0; tick < 40 && MapWebView.ActualWidth < 2; tick++)
                 await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Background);
-            var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "WebView2Cache"));
-            await MapWebView.EnsureCoreWebView2Async(environment);
+            // Once initialised, the control keeps its environment: a retry must not hand it a new one.
+            if (MapWebView.CoreWebView2 is null)
+            {
+                var environment = await CoreWebView2Environment.CreateAsync(null, Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalsavik", "WebView2Cache"));
+                await MapWebView.EnsureCoreWebView2Async(environment);
+            }
             SetMapProgress(18, null);
 
             MapWebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;

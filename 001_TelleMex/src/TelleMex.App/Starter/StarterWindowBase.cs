@@ -77,6 +77,7 @@ public abstract class StarterWindowBase : Window
     private async void Start()
     {
         run?.Cancel();
+        run?.Dispose();
         var cts = run = CancellationTokenSource.CreateLinkedTokenSource(closing.Token);
         var vm = ViewModel;
         var fullScan = vm.FullScan;

@@ -47,6 +47,7 @@ public sealed record LauncherAvailability(
             case InstallationReadiness.Unknown:
             case InstallationReadiness.Missing:        return PrimaryAction.Install;
             case InstallationReadiness.Failed when CanRetry: return PrimaryAction.Retry;
+            case InstallationReadiness.Failed:         return PrimaryAction.Install;
         }
         return Session switch
         {

@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             target.Text = ok ? UiText.T("Twoje Tibia Coins") + ": " + tc + " TC" : UiText.T("Nie mozna pobrac salda");
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { Log(ex); }
+        catch (Exception ex) { Log(ex); target.Text = UiText.T("Nie mozna pobrac salda"); }
     }
 
     private void OpenAdminPanelClick(object sender, RoutedEventArgs e)

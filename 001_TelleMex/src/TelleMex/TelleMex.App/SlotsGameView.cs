@@ -81,7 +81,7 @@ public sealed class SlotsGameView : CasinoGameBase
             bet = j["config"]?["defaultBet"]?.GetValue<int>() ?? 50;
             _ = Dispatcher.InvokeAsync(() => { betTb.Text = bet.ToString(); balanceLbl.Text = $"{balance:N0} TC"; });
         }
-        catch { /* ignored */ }
+        catch (Exception ex) { _ = Dispatcher.InvokeAsync(() => { resultLbl.Text = "Błąd: " + ex.Message; resultLbl.Foreground = CasinoHub.BrRed; }); }
     }
 
     private async Task SpinAsync()

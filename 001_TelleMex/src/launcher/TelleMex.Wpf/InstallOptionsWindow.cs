@@ -65,7 +65,7 @@ public sealed class InstallOptionsWindow : Window
 			string text2 = Path.Combine(text, ".dalsavik-write-" + Guid.NewGuid().ToString("N"));
 			File.WriteAllText(text2, "");
 			File.Delete(text2);
-			Selected = new InstallPreferences(text, automatic.IsChecked == true, language, null, null, "classic-860", false, null);
+			Selected = Selected with { ClientDirectory = text, AutoUpdate = automatic.IsChecked == true };
 			DialogResult = true;
 		}
 		catch (Exception ex)

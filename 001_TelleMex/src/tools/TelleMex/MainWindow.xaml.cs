@@ -233,7 +233,7 @@ public partial class MainWindow : System.Windows.Window
             if(await UpdateLauncherAsync(operation.Token))return;
             CompleteLoadStage(0);
             Status.Text=UiText.T("Kontrola aktualizacji przed startem");
-            var environment=await ClientEnvironmentAsync(closing.Token);
+            var environment=await ClientEnvironmentAsync(operation.Token);
             if(!auth.Characters.Any(c=>c.Id==character.Id && c.Name==character.Name))
                 throw new InvalidOperationException("Wybrana postac nie nalezy do aktualnej sesji.");
             environment["DALSAVIK_ACCOUNT"]=auth.Current!.Name;

@@ -125,6 +125,7 @@ public sealed class AuthService : IDisposable
         Characters = [];
         MountReward = null;
         Wheel = null;
+        Referral = null;
         IsAdmin = false;
         RequiredLauncherEdition = "beta";
         CanManageRequiredEdition = false;
@@ -195,6 +196,7 @@ public sealed class AuthService : IDisposable
                 Characters = [];
                 MountReward = null;
                 Wheel = null;
+                Referral = null;
                 IsAdmin = false;
                 RequiredLauncherEdition = "beta";
                 CanManageRequiredEdition = false;
@@ -298,7 +300,7 @@ public sealed class AuthService : IDisposable
                 Str(w, "prizeKey") ?? "", Str(w, "prizeLabel") ?? "",
                 IntOf(w, "points"), IntOf(w, "spinsLeft"), IntOf(w, "spinsTotal"));
             if (Wheel != null)
-                Wheel = Wheel with { SpinsUsed = Wheel.SpinsTotal - spin.SpinsLeft, SpinsLeft = spin.SpinsLeft, SpinsTotal = spin.SpinsTotal };
+                Wheel = Wheel with { SpinsUsed = spin.SpinsTotal - spin.SpinsLeft, SpinsLeft = spin.SpinsLeft, SpinsTotal = spin.SpinsTotal };
             return (true, "", spin);
         }
         return (false, Str(json, "errorMessage") ?? "Nie mozna zakrecic kolem.", null);
@@ -902,7 +904,13 @@ public sealed class AuthService : IDisposable
                 Password = null;
                 Characters = [];
                 MountReward = null;
+                Wheel = null;
+                Referral = null;
                 IsAdmin = false;
+                RequiredLauncherEdition = "beta";
+                CanManageRequiredEdition = false;
+                BetaLaunchAllowed = true;
+                WhitelistAccessKnown = false;
                 store.Clear();
             }
             return json;
@@ -1014,6 +1022,7 @@ public sealed class AuthService : IDisposable
                 Characters = [];
                 MountReward = null;
                 Wheel = null;
+                Referral = null;
                 IsAdmin = false;
                 RequiredLauncherEdition = "beta";
                 CanManageRequiredEdition = false;

@@ -30,7 +30,7 @@ namespace TelleMex.App.Features.GuestShell
         public string Email { get => _email; set { _email = value; OnChanged(nameof(Email)); } }
         public bool RememberMe { get => _rememberMe; set { _rememberMe = value; OnChanged(nameof(RememberMe)); } }
         public string StatusText { get => _statusText; set { _statusText = value; OnChanged(nameof(StatusText)); } }
-        public bool IsBusy { get => _isBusy; set { _isBusy = value; OnChanged(nameof(IsBusy)); } }
+        public bool IsBusy { get => _isBusy; set { _isBusy = value; OnChanged(nameof(IsBusy)); OnChanged(nameof(PrimaryEnabled)); } }
 
         // Server status
         public string ServerStatus { get => _serverStatus; set { _serverStatus = value; OnChanged(nameof(ServerStatus)); } }
@@ -93,7 +93,7 @@ namespace TelleMex.App.Features.GuestShell
         public RelayCommand(Action<object?> execute, Predicate<object?>? canExecute = null)
         { _execute = execute; _canExecute = canExecute; }
 
-        public event EventHandler? CanExecuteChanged { add { } remove { } }
+        public event EventHandler? CanExecuteChanged { add => CommandManager.RequerySuggested += value; remove => CommandManager.RequerySuggested -= value; }
         public bool CanExecute(object? p) => _canExecute?.Invoke(p) ?? true;
         public void Execute(object? p) => _execute(p);
     }

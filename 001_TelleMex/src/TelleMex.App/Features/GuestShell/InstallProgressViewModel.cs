@@ -28,11 +28,11 @@ namespace TelleMex.App.Features.GuestShell
         public string PercentText => $"{Percent:F0} %";
         public string CurrentFile { get => _currentFile; private set { _currentFile = value; OnPropertyChanged(); } }
         public string SpeedEta { get => _speedEta; private set { _speedEta = value; OnPropertyChanged(); } }
-        public bool HasError { get => _hasError; private set { _hasError = value; OnPropertyChanged(); OnPropertyChanged(nameof(ShowProgress)); } }
+        public bool HasError { get => _hasError; private set { _hasError = value; OnPropertyChanged(); OnPropertyChanged(nameof(ShowProgress)); CommandManager.InvalidateRequerySuggested(); } }
         public bool ShowProgress => !_hasError;
         public string ErrorMessage { get => _errorMessage; private set { _errorMessage = value; OnPropertyChanged(); } }
         public string ErrorCode { get => _errorCode; private set { _errorCode = value; OnPropertyChanged(); } }
-        public bool CanPause { get => _canPause; set { _canPause = value; OnPropertyChanged(); } }
+        public bool CanPause { get => _canPause; set { _canPause = value; OnPropertyChanged(); CommandManager.InvalidateRequerySuggested(); } }
 
         public ICommand PauseCommand { get; }
         public ICommand RetryCommand { get; }

@@ -186,7 +186,7 @@ public sealed class WheelView : UserControl, IDisposable
         {
             // Server error detail is shown as the API sent it.
             resultText.Foreground = Bad;
-            resultText.Text = T(error.Length > 0 ? error : "Nie można połączyć z serwerem.", error);
+            resultText.Text = T(error.Length > 0 ? error : "Nie można połączyć z serwerem.", error.Length > 0 ? error : "Cannot reach the server.");
             return;
         }
         Apply(status);
