@@ -120,18 +120,7 @@ public sealed class AuthService : IDisposable
             var saved = store.Load();
             token = saved?.Split('\n')[0];
         }
-        Current = null;
-        Password = null;
-        Characters = [];
-        MountReward = null;
-        Wheel = null;
-        Referral = null;
-        IsAdmin = false;
-        RequiredLauncherEdition = "beta";
-        CanManageRequiredEdition = false;
-        BetaLaunchAllowed = true;
-        WhitelistAccessKnown = false;
-        store.Clear();
+        ForgetSession();
         if (string.IsNullOrEmpty(token)) return;
         try
         {
@@ -191,18 +180,7 @@ public sealed class AuthService : IDisposable
             JsonElement? json = await Read(response, ct);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                Current = null;
-                Password = null;
-                Characters = [];
-                MountReward = null;
-                Wheel = null;
-                Referral = null;
-                IsAdmin = false;
-                RequiredLauncherEdition = "beta";
-                CanManageRequiredEdition = false;
-                BetaLaunchAllowed = true;
-                WhitelistAccessKnown = false;
-                store.Clear();
+                ForgetSession();
                 return new LaunchPermitResult(false, "Sesja wygasla", null);
             }
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -900,18 +878,7 @@ public sealed class AuthService : IDisposable
             var json = await Read(r, ct);
             if (r.StatusCode == HttpStatusCode.Unauthorized)
             {
-                Current = null;
-                Password = null;
-                Characters = [];
-                MountReward = null;
-                Wheel = null;
-                Referral = null;
-                IsAdmin = false;
-                RequiredLauncherEdition = "beta";
-                CanManageRequiredEdition = false;
-                BetaLaunchAllowed = true;
-                WhitelistAccessKnown = false;
-                store.Clear();
+                ForgetSession();
             }
             return json;
         }
@@ -919,6 +886,23 @@ public sealed class AuthService : IDisposable
         {
             return null;
         }
+    }
+
+    /// <summary>Drops everything the session held: after logout or when the server answers 401.</summary>
+    private void ForgetSession()
+    {
+        Current = null;
+        Password = null;
+        Characters = [];
+        MountReward = null;
+        Wheel = null;
+        Referral = null;
+        IsAdmin = false;
+        RequiredLauncherEdition = "beta";
+        CanManageRequiredEdition = false;
+        BetaLaunchAllowed = true;
+        WhitelistAccessKnown = false;
+        store.Clear();
     }
 
     private void ApplyAccountPayload(JsonElement json)
@@ -1017,18 +1001,7 @@ public sealed class AuthService : IDisposable
             JsonElement? json = await Read(r, ct);
             if (r.StatusCode == HttpStatusCode.Unauthorized)
             {
-                Current = null;
-                Password = null;
-                Characters = [];
-                MountReward = null;
-                Wheel = null;
-                Referral = null;
-                IsAdmin = false;
-                RequiredLauncherEdition = "beta";
-                CanManageRequiredEdition = false;
-                BetaLaunchAllowed = true;
-                WhitelistAccessKnown = false;
-                store.Clear();
+                ForgetSession();
                 return new RequiredEditionResult(false, "Sesja wygasla", "beta", false, 0);
             }
             if (json is { ValueKind: JsonValueKind.Object } body
