@@ -39,11 +39,11 @@ public sealed class ClientBundle
         foreach (Entry item in index.Objects)
             if (item.Offset < 0 || item.Size < 0 || item.Offset + item.Size > limit)
                 throw new InvalidDataException("Nieprawidlowy zakres pliku klienta");
-        var index2 = index.Objects.ToDictionary(o => o.Sha256.ToLowerInvariant());
-        foreach (ReleaseFile file2 in release.Manifest.Files)
-            if (!index2.TryGetValue(file2.Sha256.ToLowerInvariant(), out Entry? item) || item.Size != file2.Size)
-                throw new InvalidDataException("Instalator nie zawiera pliku " + file2.Path);
-        return new ClientBundle(exe, release, index2);
+        var objects = index.Objects.ToDictionary(o => o.Sha256.ToLowerInvariant());
+        foreach (ReleaseFile manifestFile in release.Manifest.Files)
+            if (!objects.TryGetValue(manifestFile.Sha256.ToLowerInvariant(), out Entry? item) || item.Size != manifestFile.Size)
+                throw new InvalidDataException("Instalator nie zawiera pliku " + manifestFile.Path);
+        return new ClientBundle(exe, release, objects);
     }
 
     public async Task ExtractAsync(string root, IProgress<(long Done, long Total, string Label)>? progress, CancellationToken ct)
@@ -93,10 +93,10 @@ public sealed class ClientBundle
             if (reader.ReadUInt32() != 0x00004550) return file.Length;
             file.Position = coff + 24; ushort magic = reader.ReadUInt16();
             long optional = coff + 24 + (magic == 0x20B ? 112 : 96);
-            file.Position = optional + 32; uint align = reader.ReadUInt32();
-            uint raw = reader.ReadUInt32();
-            return align > 0 && raw > 0 && (uint)(align + raw) == file.Length
-                ? align : file.Length;
+            file.Position = optional + 32; uint certificateOffset = reader.ReadUInt32();
+            uint certificateSize = reader.ReadUInt32();
+            return certificateOffset > 0 && certificateSize > 0 && certificateOffset + certificateSize == file.Length
+                ? certificateOffset : file.Length;
         }
         catch (EndOfStreamException) { return file.Length; }
     }
