@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace TelleMex.Core;
 
-/// <summary>Достижение профиля — с датой разблокировки.</summary>
+/// <summary>A profile achievement, with the date it was unlocked.</summary>
 public sealed record Achievement(
     string  Id,
     string  Name,
@@ -10,7 +10,7 @@ public sealed record Achievement(
     string  IconUrl,
     string? UnlockedAt);
 
-/// <summary>Профиль аккаунта — ответ server profile:data или profile:own:data.</summary>
+/// <summary>An account profile: the reply of <c>/api/launcher/profile</c> or <c>profile/view</c>.</summary>
 public sealed record AccountProfile(
     string  Name,
     string  AvatarUrl,

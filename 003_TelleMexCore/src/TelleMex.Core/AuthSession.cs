@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 
 namespace TelleMex.Core;
 
-/// <summary>認証済みのセッション。</summary>
+/// <summary>A signed-in session.</summary>
 public sealed record AuthSession(string Token, string Name);
 
 public readonly record struct AuthResult(bool Ok, string Message, AuthSession? Session = null);

@@ -4,7 +4,7 @@ using System.Text;
 namespace TelleMex.Core;
 
 /// <summary>
-/// The session token under <c>%LOCALAPPDATA%\Velora\session.bin</c>, wrapped with
+/// The session token under <c>%LOCALAPPDATA%\Dalsavik\session.bin</c>, wrapped with
 /// DPAPI for the current user. Saving writes a temporary file first and then moves it
 /// over the old one.
 ///

@@ -46,7 +46,7 @@ public static class EncyclopediaCatalog
 /// Wskaznik wydania bazy encyklopedii.
 /// </summary>
 /// <param name="Schema">Schemat bazy dostarczonej przez backend.</param>
-/// <param name="Version">Opaque numer wydania, np. <c>v12</c>.</param>
+/// <param name="Version">Opaque numer wydania: 20 znaków hex.</param>
 public sealed record EncyclopediaPointer(int Schema, string Version);
 
 /// <summary>

@@ -1,6 +1,6 @@
 namespace TelleMex.Core;
 
-/// <summary>起動許可。</summary>
+/// <summary>A permit to start the client.</summary>
 public sealed record LaunchPermit(
     string Permit,
     string StartId,

@@ -1,6 +1,6 @@
 namespace TelleMex.Core;
 
-/// <summary>Ответ referral:data — реф-код, ссылка, сколько пригласил, кто пригласил.</summary>
+/// <summary>The session's <c>referral</c> object: referral code, link, how many were invited, who invited.</summary>
 public sealed record ReferralInfo(
     string Code,
     string Link,

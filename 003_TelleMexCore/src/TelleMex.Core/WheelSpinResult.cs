@@ -1,9 +1,9 @@
 namespace TelleMex.Core;
 
-/// <summary>Результат крутки — соответствует серверному wheel:result.</summary>
+/// <summary>A wheel spin's result, the <c>wheel</c> object of the <c>wheel/spin</c> reply.</summary>
 public sealed record WheelSpinResult(
     string PrizeKey,
     string PrizeLabel,
     int    Points,
-    int    SpinsLeft,   // спинов осталось
-    int    SpinsTotal); // всего доступно спинов
+    int    SpinsLeft,   // spins left
+    int    SpinsTotal); // spins available in all
