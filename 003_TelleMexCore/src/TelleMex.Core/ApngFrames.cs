@@ -3,23 +3,23 @@ using System.Text;
 namespace TelleMex.Core;
 
 /// <summary>
-/// APNG(アニメ PNG)を独立した PNG のコマに分解する。
+/// Splits an APNG (animated PNG) into separate PNG frames.
 /// </summary>
 public static class ApngFrames
 {
-    private static readonly byte[] Signature =
+    internal static readonly byte[] Signature =
     [
         0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A,
     ];
 
-    /// <summary>先頭 8 バイトが PNG シグネチャなら true。APNG 判定そのものではない。</summary>
+    /// <summary>True when the first 8 bytes are the PNG signature; this alone does not tell an APNG.</summary>
     public static bool IsPng(ReadOnlySpan<byte> data) =>
         data.Length >= Signature.Length && data.StartsWith(Signature);
 
     /// <summary>
-    /// <paramref name="data"/> をコマ列に分解して返す。PNG でない場合は空配列を返す。
-    /// <c>fcTL</c> を持たない普通の PNG は 1 コマとして返す。チャンクが壊れている
-    /// 場合はそこまでに読めたコマを返す。
+    /// Splits <paramref name="data"/> into frames; not a PNG gives an empty list.
+    /// A plain PNG without <c>fcTL</c> comes back as one frame. A broken chunk
+    /// gives the frames read up to it.
     /// </summary>
     public static IReadOnlyList<Frame> Split(byte[] data)
     {
@@ -41,15 +41,15 @@ public static class ApngFrames
             var idat = Concat(parts);
             parts.Clear();
 
-            // fcTL のサイズが妥当なときは、IHDR の幅・高さをそのコマの
-            // サイズに書き換えた IHDR を作る。
+            // When the fcTL size is sound, build an IHDR whose width and height
+            // are rewritten to that frame's size.
             var frameIhdr = ihdr;
             var delayMs = 100;
             var dispose = 0;
             var blend = 0;
             int x = 0, y = 0;
-            int width = ReadU32(ihdr, 0), height = ReadU32(ihdr, 4);
-            int canvasWidth = width, canvasHeight = height;
+            int canvasWidth = ReadU32(ihdr, 0), canvasHeight = ReadU32(ihdr, 4);
+            int width = canvasWidth, height = canvasHeight;
 
             if (frameControl is not null && frameControl.Length >= 26)
             {
@@ -57,12 +57,12 @@ public static class ApngFrames
                 var frameHeight = ReadU32(frameControl, 8);
                 if (frameWidth > 0 && frameHeight > 0 && frameWidth <= 4096 && frameHeight <= 4096)
                 {
-                    // IHDR と IDAT から組み立てた小さな PNG がそのままフレームなので、
-                    // IHDR の width/height はコマの実寸と必ず一致させる。
-                    canvasWidth = frameWidth; canvasHeight = frameHeight;
+                    // The small PNG built from IHDR and IDAT is the frame itself, so
+                    // the IHDR width/height must always match the frame's own size.
+                    width = frameWidth; height = frameHeight;
                     frameIhdr = (byte[])ihdr.Clone();
-                    WriteU32(frameIhdr, 0, canvasWidth);
-                    WriteU32(frameIhdr, 4, canvasHeight);
+                    WriteU32(frameIhdr, 0, width);
+                    WriteU32(frameIhdr, 4, height);
                 }
                 x = ReadU32(frameControl, 12);
                 y = ReadU32(frameControl, 16);
@@ -76,7 +76,7 @@ public static class ApngFrames
 
             frames.Add(new Frame(
                 Build(frameIhdr!, idat),
-                delayMs, x, y, canvasWidth, canvasHeight, width, height, dispose, blend));
+                delayMs, x, y, width, height, canvasWidth, canvasHeight, dispose, blend));
         }
 
         var offset = Signature.Length;
@@ -103,7 +103,7 @@ public static class ApngFrames
                     break;
                 case "fdAT":
                     if (payload.Length <= 4) break;
-                    // fdAT の先頭 4 バイトは sequence number。
+                    // The first 4 bytes of fdAT are the sequence number.
                     parts.Add(payload[4..]);
                     break;
                 case "IEND":
@@ -185,13 +185,13 @@ public static class ApngFrames
         WriteU32(data, offset, (int)value);
 
     /// <summary>
-    /// 分解したコマと、それぞれのコマを描画するのに必要な最小限の属性。
-    /// Png は IHDR と IDAT から組み立てた小さな PNG そのもので、
-    /// X / Y / Width / Height はその PNG のキャンバス上の位置を指す。
-    /// CanvasWidth / CanvasHeight は APNG 全体のキャンバス、Dispose は
-    /// このコマを描いた後にキャンバスをどう戻すか(0 なし / 1 透明で
-    /// 消す / 2 直前のキャンバスに戻す)、Blend は上書きか合成か
-    /// (0 上書き / 1 source over)を表す。
+    /// One split frame and the least it needs to be drawn.
+    /// Png is the small PNG built from IHDR and IDAT;
+    /// X / Y / Width / Height place that PNG on the canvas.
+    /// CanvasWidth / CanvasHeight are the whole APNG's canvas, Dispose is
+    /// how the canvas is restored after this frame (0 none / 1 clear to
+    /// transparent / 2 back to the previous canvas), Blend is replace or
+    /// composite (0 replace / 1 source over).
     /// </summary>
     public sealed record Frame(
         byte[] Png,

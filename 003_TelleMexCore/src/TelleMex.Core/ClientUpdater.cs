@@ -317,12 +317,12 @@ public sealed class ClientUpdater
 
         string backupId = Guid.NewGuid().ToString("N");
         string backup = Path.Combine(state, "rollback", backupId);
-        List<Change> journal = [];
+        List<Change> changes = [];
         foreach (string path in plan.Changed.Select(f => f.Path).Concat(plan.Removed).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             string target = ManifestSecurity.Target(root, path);
             bool existed = File.Exists(target);
-            journal.Add(new(path, existed));
+            changes.Add(new(path, existed));
             if (existed)
             {
                 string copy = ManifestSecurity.Target(backup, path);
@@ -338,7 +338,7 @@ public sealed class ClientUpdater
                 File.Copy(Path.Combine(state, metadata), Path.Combine(backup, "metadata", metadata), true);
         }
         InstallIndex.Delete(IndexPath);
-        Atomic(JournalPath, JsonSerializer.SerializeToUtf8Bytes(new Journal(backupId, journal, hadManifest), ManifestSecurity.Json));
+        Atomic(JournalPath, JsonSerializer.SerializeToUtf8Bytes(new Journal(backupId, changes, hadManifest), ManifestSecurity.Json));
         try
         {
             foreach (ReleaseFile file in plan.Changed)

@@ -106,9 +106,9 @@ public sealed class ReleaseClient : IDisposable
             var written = has;
             while (true)
             {
-                using var read = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                read.CancelAfter(TimeSpan.FromSeconds(45));
-                var count = await input.ReadAsync(buffer, read.Token);
+                using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                readTimeout.CancelAfter(TimeSpan.FromSeconds(45));
+                var count = await input.ReadAsync(buffer, readTimeout.Token);
                 if (count == 0) break;
                 written += count;
                 if (written > entry.Size) throw new InvalidDataException("Plik wiekszy niz manifest");
@@ -140,12 +140,12 @@ public sealed class ReleaseClient : IDisposable
     }
     private async Task<string> DownloadChunkedAsync(ReleaseFile entry, Uri url, string final, IProgress<UpdateProgress>? progress, CancellationToken ct)
     {
-        var data = final + ".chunks";
-        var doneFile = data + ".done";
+        var chunksFile = final + ".chunks";
+        var doneFile = chunksFile + ".done";
         var chunk = ChunkSize;
         var count = (int)((entry.Size + chunk - 1) / chunk);
         var done = new bool[count];
-        if (File.Exists(data) && File.Exists(doneFile) && new FileInfo(data).Length == entry.Size)
+        if (File.Exists(chunksFile) && File.Exists(doneFile) && new FileInfo(chunksFile).Length == entry.Size)
         {
             foreach (var line in File.ReadAllLines(doneFile))
                 if (int.TryParse(line, out var id) && id >= 0 && id < count) done[id] = true;
@@ -175,7 +175,7 @@ public sealed class ReleaseClient : IDisposable
                 watch.Elapsed.TotalSeconds < 1 ? 0 : speed, 0, 0));
         }
         Report(true);
-        using var handle = File.OpenHandle(data, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, FileOptions.Asynchronous);
+        using var handle = File.OpenHandle(chunksFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, FileOptions.Asynchronous);
         if (RandomAccess.GetLength(handle) != entry.Size) RandomAccess.SetLength(handle, entry.Size);
         await using var log = new StreamWriter(new FileStream(doneFile, FileMode.Append, FileAccess.Write, FileShare.None));
         var logGate = new SemaphoreSlim(1, 1);
@@ -202,9 +202,9 @@ public sealed class ReleaseClient : IDisposable
                             long position = 0;
                             while (position < want)
                             {
-                                using var read = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
-                                read.CancelAfter(TimeSpan.FromSeconds(45));
-                                var got = await input.ReadAsync(bytes.AsMemory((int)position), read.Token);
+                                using var readTimeout = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
+                                readTimeout.CancelAfter(TimeSpan.FromSeconds(45));
+                                var got = await input.ReadAsync(bytes.AsMemory((int)position), readTimeout.Token);
                                 if (got == 0) throw new InvalidDataException("Nieprawidlowy rozmiar chunka");
                                 position += got;
                             }
@@ -238,12 +238,12 @@ public sealed class ReleaseClient : IDisposable
         }
         Report(true);
         handle.Dispose(); await log.DisposeAsync();
-        if (!await ManifestSecurity.MatchesAsync(data, entry, ct))
+        if (!await ManifestSecurity.MatchesAsync(chunksFile, entry, ct))
         {
             DeleteChunked(final);
             throw new CryptographicException("Bledna suma SHA256: " + entry.Path);
         }
-        File.Move(data, final, true);
+        File.Move(chunksFile, final, true);
         if (File.Exists(doneFile)) File.Delete(doneFile);
         return final;
     }

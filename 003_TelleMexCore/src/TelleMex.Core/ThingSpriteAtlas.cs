@@ -171,7 +171,7 @@ public sealed class ThingSpriteAtlas
         header[8] = 8;
         header[9] = 6;
         var png = new MemoryStream();
-        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        png.Write(ApngFrames.Signature);
         png.Write(ApngFrames.Chunk("IHDR", header));
         png.Write(ApngFrames.Chunk("IDAT", raw.ToArray()));
         png.Write(ApngFrames.Chunk("IEND", []));
