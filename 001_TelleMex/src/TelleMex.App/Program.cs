@@ -355,14 +355,14 @@ public static class Program
         }
         using var launcherLifetime = instance;
 
-        var separatorIndex = Array.IndexOf(args, "--client-dir");
-        if (separatorIndex >= 0 && separatorIndex + 1 < args.Length)
+        var clientDirIndex = Array.IndexOf(args, "--client-dir");
+        if (clientDirIndex >= 0 && clientDirIndex + 1 < args.Length)
         {
             var autoUpdateIndex = Array.IndexOf(args, "--auto-update");
             (InstallPreferences.Load() with
             {
                 ClientDirectory = InstallPreferences.ValidateDirectory(
-                    args[separatorIndex + 1]),
+                    args[clientDirIndex + 1]),
                 AutoUpdate = autoUpdateIndex < 0
                     || autoUpdateIndex + 1 >= args.Length
                     || args[autoUpdateIndex + 1] != "false"

@@ -30,12 +30,12 @@ public sealed class EmberField : FrameworkElement
     public int Count { get => (int)GetValue(CountProperty); set => SetValue(CountProperty, value); }
     public bool IsRunning { get => (bool)GetValue(IsRunningProperty); set => SetValue(IsRunningProperty, value); }
 
-    private struct P
+    private struct Particle
     {
         public double X, Y, Speed, Size, Phase, Wobble, Flicker; public bool Blue;
     }
 
-    private P[] parts = Array.Empty<P>();
+    private Particle[] parts = Array.Empty<Particle>();
     private readonly Random rng = new(860);
     private TimeSpan last;
     private double t;
@@ -52,10 +52,10 @@ public sealed class EmberField : FrameworkElement
 
     private void Seed()
     {
-        parts = new P[Count];
+        parts = new Particle[Count];
         for (int i = 0; i < parts.Length; i++)
         {
-            parts[i] = new P
+            parts[i] = new Particle
             {
                 X = rng.NextDouble(),
                 Y = rng.NextDouble(),

@@ -4,7 +4,7 @@ using TelleMex.Core;
 
 namespace TelleMex.App.Starter;
 
-/// <summary>Decides between starter and the classic launcher (see PRD-10).</summary>
+/// <summary>Decides between starter and the classic launcher.</summary>
 public static class StarterBootstrap
 {
     /// <summary>
@@ -18,7 +18,7 @@ public static class StarterBootstrap
             // Normalize before comparing and storing.
             channel = StarterChannels.Normalize(channel);
             var prefs = InstallPreferences.Load();
-            // Ignore no-op writes so reopening the launcher is a no-op (see PRD-05).
+            // Ignore no-op writes so reopening the launcher is a no-op.
             if (!string.Equals(prefs.LauncherEdition, channel, StringComparison.Ordinal))
                 (prefs with { LauncherEdition = channel }).Save();
         }

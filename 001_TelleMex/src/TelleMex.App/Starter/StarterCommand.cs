@@ -29,12 +29,11 @@ public sealed class StarterCommand : ICommand
 
 	public bool CanExecute(object parameter)
 	{
-		Func<object, bool> obj = canExecute;
-		if (obj == null)
+		if (canExecute == null)
 		{
 			return true;
 		}
-		return obj(parameter);
+		return canExecute(parameter);
 	}
 
 	public void Execute(object parameter)

@@ -108,7 +108,7 @@ public sealed class StarterLoader
         Report(1, $"{channel.ToUpperInvariant()} · {selected.Manifest.Version} · RSA OK");
         await StepAsync();
 
-        // 2b — update gry (launcher-owned: klient nie ma własnego updatera). Dopóki gra nie jest
+        // 3 — update gry (launcher-owned: klient nie ma własnego updatera). Dopóki gra nie jest
         //      doinstalowana, status pokazuje co launcher zrobi.
         UpdatePlan? plan = null;
         if (outdated)
@@ -156,7 +156,7 @@ public sealed class StarterLoader
         }
         await StepAsync();
 
-        // 3 — serwer
+        // 4 — serwer
         var manifest = selected.Manifest;
         Report(0, $"{manifest.ServerHost}:{manifest.LoginPort}", ServerState.Checking);
         var ping = await PingAsync(manifest.ServerHost, manifest.LoginPort, ct);
@@ -167,7 +167,7 @@ public sealed class StarterLoader
         Report(0.8, $"{manifest.ServerHost} · ping {ping} ms", ServerState.Online);
         await StepAsync();
 
-        // 4 — grafiki interfejsu: PNG zamraża się w pamięci, żeby główne okno nie czekało na pliki w trakcie startu.
+        // 5 — grafiki interfejsu: PNG zamraża się w pamięci, żeby główne okno nie czekało na pliki w trakcie startu.
         for (var i = 0; i < options.Preload.Length; i++)
         {
             ct.ThrowIfCancellationRequested();

@@ -20,29 +20,29 @@ public static class StarterTransition
 		{
 			if (!double.IsNaN(main.Width) && !double.IsNaN(main.Height) && starter.WindowState == WindowState.Normal)
 			{
-				double num = starter.Left + starter.ActualWidth / 2.0;
-				double num2 = starter.Top + starter.ActualHeight / 2.0;
-				double num3 = num - main.Width / 2.0;
-				double num4 = num2 - main.Height / 2.0;
+				double centerX = starter.Left + starter.ActualWidth / 2.0;
+				double centerY = starter.Top + starter.ActualHeight / 2.0;
+				double left = centerX - main.Width / 2.0;
+				double top = centerY - main.Height / 2.0;
 				double virtualScreenLeft = SystemParameters.VirtualScreenLeft;
 				double virtualScreenTop = SystemParameters.VirtualScreenTop;
 				double virtualScreenWidth = SystemParameters.VirtualScreenWidth;
 				double virtualScreenHeight = SystemParameters.VirtualScreenHeight;
 				if (main.Width <= virtualScreenWidth)
 				{
-					num3 = Math.Clamp(num3, virtualScreenLeft, virtualScreenLeft + virtualScreenWidth - main.Width);
+					left = Math.Clamp(left, virtualScreenLeft, virtualScreenLeft + virtualScreenWidth - main.Width);
 				}
 				if (main.Height <= virtualScreenHeight)
 				{
-					num4 = Math.Clamp(num4, virtualScreenTop, virtualScreenTop + virtualScreenHeight - main.Height);
+					top = Math.Clamp(top, virtualScreenTop, virtualScreenTop + virtualScreenHeight - main.Height);
 				}
 				else
 				{
-					num4 = virtualScreenTop;
+					top = virtualScreenTop;
 				}
 				main.WindowStartupLocation = WindowStartupLocation.Manual;
-				main.Left = num3;
-				main.Top = num4;
+				main.Left = left;
+				main.Top = top;
 			}
 		}
 		catch (Exception ex)
@@ -152,36 +152,36 @@ public static class StarterTransition
 		}
 		if (root is Panel panel)
 		{
-			int num = 0;
+			int position = 0;
 			foreach (UIElement child in panel.Children)
 			{
 				Transform old;
-				if (num++ == 0 || num > 4 || child.Visibility != Visibility.Visible || child.HasAnimatedProperties)
+				if (position++ == 0 || position > 4 || child.Visibility != Visibility.Visible || child.HasAnimatedProperties)
 				{
 					continue;
 				}
-				TimeSpan value = TimeSpan.FromMilliseconds(70 * (num - 1));
+				TimeSpan delay = TimeSpan.FromMilliseconds(70 * (position - 1));
 				double opacity = child.Opacity;
 				DoubleAnimationUsingKeyFrames doubleAnimationUsingKeyFrames = new DoubleAnimationUsingKeyFrames
 				{
 					FillBehavior = FillBehavior.Stop
 				};
 				doubleAnimationUsingKeyFrames.KeyFrames.Add(new DiscreteDoubleKeyFrame(0.0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-				doubleAnimationUsingKeyFrames.KeyFrames.Add(new DiscreteDoubleKeyFrame(0.0, KeyTime.FromTimeSpan(value)));
-				doubleAnimationUsingKeyFrames.KeyFrames.Add(new EasingDoubleKeyFrame(opacity, KeyTime.FromTimeSpan(value + TimeSpan.FromMilliseconds(360.0)), cubicEase));
+				doubleAnimationUsingKeyFrames.KeyFrames.Add(new DiscreteDoubleKeyFrame(0.0, KeyTime.FromTimeSpan(delay)));
+				doubleAnimationUsingKeyFrames.KeyFrames.Add(new EasingDoubleKeyFrame(opacity, KeyTime.FromTimeSpan(delay + TimeSpan.FromMilliseconds(360.0)), cubicEase));
 				child.BeginAnimation(UIElement.OpacityProperty, doubleAnimationUsingKeyFrames);
 				if (IsIdentity(child.RenderTransform))
 				{
 					old = child.RenderTransform;
-					TranslateTransform translateTransform = new TranslateTransform(0.0, num switch
+					TranslateTransform translateTransform = new TranslateTransform(0.0, position switch
 					{
 						2 => -10, 
-						_ => 8 + 6 * (num - 2), 
+						_ => 8 + 6 * (position - 2), 
 					});
 					child.RenderTransform = translateTransform;
 					translateTransform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(translateTransform.Y, 0.0, TimeSpan.FromMilliseconds(420.0))
 					{
-						BeginTime = value,
+						BeginTime = delay,
 						EasingFunction = cubicEase
 					});
 					restore.Add(delegate

@@ -223,8 +223,7 @@ public sealed class StarterViewModel : INotifyPropertyChanged
 		string globalVersionText;
 		if (GlobalAllowed)
 		{
-			string globalVersion = r.GlobalVersion;
-			globalVersionText = globalVersion ?? StarterText.T("niedostępna");
+			globalVersionText = r.GlobalVersion ?? StarterText.T("niedostępna");
 		}
 		else
 		{
@@ -336,20 +335,20 @@ public sealed class StarterViewModel : INotifyPropertyChanged
 	{
 		get
 		{
-			string result;
+			string text;
 			switch (Server)
 			{
 			case ServerState.Online:
-				result = ((PlayersText == null) ? StarterText.T("Serwer online") : (StarterText.T("Serwer online") + " · " + PlayersText));
+				text = ((PlayersText == null) ? StarterText.T("Serwer online") : (StarterText.T("Serwer online") + " · " + PlayersText));
 				break;
 			case ServerState.Offline:
-				result = StarterText.T("Serwer niedostępny");
+				text = StarterText.T("Serwer niedostępny");
 				break;
 			default:
-				result = StarterText.T("Sprawdzanie serwera…");
+				text = StarterText.T("Sprawdzanie serwera…");
 				break;
 			}
-			return result;
+			return text;
 		}
 	}
 
@@ -463,10 +462,10 @@ public sealed class StarterViewModel : INotifyPropertyChanged
 		}
 		set
 		{
-			double num = Math.Clamp(value, 0.0, 1.0);
-			if (Math.Abs(Settings.Volume - num) > 0.001)
+			double volume = Math.Clamp(value, 0.0, 1.0);
+			if (Math.Abs(Settings.Volume - volume) > 0.001)
 			{
-				Settings.Volume = num;
+				Settings.Volume = volume;
 				Settings.SaveSafe();
 				OnChanged("Volume");
 			}
@@ -580,9 +579,9 @@ public sealed class StarterViewModel : INotifyPropertyChanged
 	{
 		if (bytes < 1073741824)
 		{
-			return $"{(double)bytes / 1048576.0:0} MB";
+			return $"{bytes / 1048576.0:0} MB";
 		}
-		return $"{(double)bytes / 1073741824.0:0.0} GB";
+		return $"{bytes / 1073741824.0:0.0} GB";
 	}
 
 	private bool Set<T>(ref T field, T value, [CallerMemberName] string name = null)

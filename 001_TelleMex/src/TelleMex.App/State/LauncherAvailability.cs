@@ -3,7 +3,7 @@ using TelleMex.Core;
 namespace TelleMex.App.State;
 
 /* -------------------------------------------------------------
-   Single availability model for the launcher (PRD-24).
+   Single availability model for the launcher.
    Every UI component (buttons, messages, character rail) derives
    from one resolved state, so the launcher never says "offline"
    while a valid install and session exist.

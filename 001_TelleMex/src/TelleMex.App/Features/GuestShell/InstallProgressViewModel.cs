@@ -78,7 +78,7 @@ namespace TelleMex.App.Features.GuestShell
             {
                 Percent = progress.Percent;
                 CurrentFile = progress.Message ?? "";
-                SpeedEta = FormatSpeedEta(progress);
+                SpeedEta = FormatSpeed(progress);
             }
             else
             {
@@ -103,11 +103,10 @@ namespace TelleMex.App.Features.GuestShell
             _ => "Nieznany błąd. Spróbuj ponownie lub skontaktuj się z pomocą techniczną."
         };
 
-        private static string FormatSpeedEta(UpdateProgress p)
+        private static string FormatSpeed(UpdateProgress p)
         {
             if (p.BytesPerSecond <= 0) return "";
-            var mbps = p.BytesPerSecond / (1024.0 * 1024.0);
-            return $"{mbps:F1} MB/s";
+            return $"{p.BytesPerSecond / (1024.0 * 1024.0):F1} MB/s";
         }
     }
 }
