@@ -110,7 +110,7 @@ public partial class MainWindow : Window
         donateInfo = new System.Windows.Controls.TextBlock { Text=UiText.T("Sprawdzanie salda..."), FontSize=16, FontWeight=System.Windows.FontWeights.SemiBold, Foreground=gold, Margin=new System.Windows.Thickness(0,0,0,12) };
         AccountManageContent.Children.Add(donateInfo);
         var openShop = new Button { Content=UiText.T("Otworz sklep na portalu"), Style=S("PrimaryButton"), FontSize=12, Padding=new System.Windows.Thickness(14,7,14,7), HorizontalAlignment=System.Windows.HorizontalAlignment.Left };
-        openShop.Click += (_, __) => Open("/sklep");
+        openShop.Click += (_, __) => OpenPortal("/sklep");
         AccountManageContent.Children.Add(openShop);
         AccountManageContent.Children.Add(new System.Windows.Controls.TextBlock { Text=UiText.T("Punkty trafiaja na konto po zaksiegowaniu platnosci przez serwer."), FontSize=10, Foreground=muted, TextWrapping=System.Windows.TextWrapping.Wrap, Margin=new System.Windows.Thickness(0,10,0,0) });
         _ = LoadDonateInfoAsync();

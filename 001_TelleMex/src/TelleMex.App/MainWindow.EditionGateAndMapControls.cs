@@ -379,7 +379,7 @@ public partial class MainWindow
         _ = LoadEncyclopediaAsync();
     }
 
-    void MapPortalClick(object sender, RoutedEventArgs e) => Open("/mapa");
+    void MapPortalClick(object sender, RoutedEventArgs e) => OpenPortal("/mapa");
 
     /// <summary>
     /// Builds the atlas controls once.

@@ -110,7 +110,7 @@ public partial class MainWindow
     private void PostOverlayPortalClick(object sender, RoutedEventArgs e)
     {
         CloseOverlay(PostOverlay);
-        Open(FeaturedPosts.All[featuredIndex].PortalPath);
+        OpenPortal(FeaturedPosts.All[featuredIndex].PortalPath);
     }
     private void OpenHelp(object sender, RoutedEventArgs e)
     {

@@ -420,7 +420,7 @@ public partial class MainWindow
         boostLabel.Text = "";
     }
 
-    void Open(string suffix)
+    void OpenPortal(string suffix)
     {
         OpenExternal(new ProcessStartInfo(config.PortalUrl.TrimEnd('/') + suffix) { UseShellExecute = true });
     }
@@ -495,7 +495,7 @@ public partial class MainWindow
 
     private void OpenLibrary(object sender, RoutedEventArgs e)
     {
-        Open("/wiki");
+        OpenPortal("/wiki");
     }
 
     private void OpenFolder(object sender, RoutedEventArgs e)
