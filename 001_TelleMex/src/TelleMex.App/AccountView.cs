@@ -380,7 +380,7 @@ public sealed class AccountView : UserControl, IDisposable
             return;
         }
         emailOk = Flag(json, "IsValid");
-        Mark(email, emailNote, emailOk ? T("Adres jest wolny", "Address is available") : Server(Str(json, "errorMessage")), emailOk);
+        Mark(email, emailNote, emailOk ? T("Adres jest wolny", "Address is available") : ServerMessage(Str(json, "errorMessage")), emailOk);
         Refresh();
     }
 
@@ -397,7 +397,7 @@ public sealed class AccountView : UserControl, IDisposable
             return;
         }
         nameOk = Flag(json, "IsAvailable");
-        Mark(character, nameNote, nameOk ? T("Nazwa jest wolna", "Name is available") : Server(Str(json, "errorMessage")), nameOk);
+        Mark(character, nameNote, nameOk ? T("Nazwa jest wolna", "Name is available") : ServerMessage(Str(json, "errorMessage")), nameOk);
         Refresh();
     }
 
@@ -410,7 +410,7 @@ public sealed class AccountView : UserControl, IDisposable
         if (generated is { Length: > 0 }) character.Text = generated;
     }
 
-    private string Server(string? message)
+    private string ServerMessage(string? message)
         => string.IsNullOrWhiteSpace(message) ? T("Wartość odrzucona przez serwer", "The server rejected this value") : message!;
 
     private async Task CreateAsync()
@@ -442,7 +442,7 @@ public sealed class AccountView : UserControl, IDisposable
             return;
         }
         formNote.Foreground = Bad;
-        formNote.Text = Server(Str(json, "errorMessage"));
+        formNote.Text = ServerMessage(Str(json, "errorMessage"));
         Refresh();
     }
 

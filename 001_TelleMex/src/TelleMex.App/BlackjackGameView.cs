@@ -83,7 +83,7 @@ public sealed class BlackjackGameView : CasinoGameBase
 		{
 			await ActionAsync("double");
 		};
-		Border element = BetRow(betTb, minBet, maxBet, delegate
+		Border betBar = BetRow(betTb, minBet, maxBet, delegate
 		{
 			bet = ClampBet(bet / 2, minBet, maxBet);
 			betTb.Text = bet.ToString();
@@ -96,32 +96,32 @@ public sealed class BlackjackGameView : CasinoGameBase
 			bet = ClampBet(Math.Min(maxBet, balance), minBet, maxBet);
 			betTb.Text = bet.ToString();
 		});
-		StackPanel stackPanel2 = new StackPanel
+		StackPanel actionRow = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 		};
-		stackPanel2.Children.Add(hitBtn);
-		stackPanel2.Children.Add(standBtn);
-		stackPanel2.Children.Add(doubleBtn);
+		actionRow.Children.Add(hitBtn);
+		actionRow.Children.Add(standBtn);
+		actionRow.Children.Add(doubleBtn);
 		standBtn.MinWidth = (doubleBtn.MinWidth = 90.0);
 		hitBtn.MinWidth = 90.0;
 		standBtn.IsEnabled = (doubleBtn.IsEnabled = (hitBtn.IsEnabled = false));
 		standBtn.Opacity = (doubleBtn.Opacity = (hitBtn.Opacity = 0.5));
 		standBtn.Margin = (doubleBtn.Margin = new Thickness(8.0, 0.0, 0.0, 0.0));
-		StackPanel stackPanel4 = new StackPanel
+		StackPanel balRow = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 		};
-		stackPanel4.Children.Add(Label("Saldo", 12.0));
+		balRow.Children.Add(Label("Saldo", 12.0));
 		balanceLbl.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-		stackPanel4.Children.Add(balanceLbl);
-		StackPanel stackPanel5 = new StackPanel
+		balRow.Children.Add(balanceLbl);
+		StackPanel root = new StackPanel
 		{
 			Margin = new Thickness(16.0)
 		};
-		stackPanel5.Children.Add(Heading("🃏 Blackjack"));
+		root.Children.Add(Heading("🃏 Blackjack"));
 		playerHandLbl = new TextBlock
 		{
 			FontSize = 24.0,
@@ -144,29 +144,29 @@ public sealed class BlackjackGameView : CasinoGameBase
 			HorizontalAlignment = HorizontalAlignment.Center,
 			Foreground = CasinoHub.BrMuted
 		};
-		StackPanel stackPanel6 = new StackPanel();
-		stackPanel6.Children.Add(Label("Krupier", 12.0));
-		stackPanel6.Children.Add(dealerHandLbl);
-		StackPanel stackPanel7 = new StackPanel();
-		stackPanel7.Children.Add(Label("Ty", 12.0));
-		stackPanel7.Children.Add(playerHandLbl);
-		StackPanel stackPanel8 = new StackPanel();
-		stackPanel8.Children.Add(stackPanel6);
-		stackPanel8.Children.Add(Separator());
-		stackPanel8.Children.Add(stackPanel7);
-		stackPanel8.Children.Add(statusLbl);
-		stackPanel5.Children.Add(Card(stackPanel8));
-		StackPanel stackPanel9 = new StackPanel();
-		stackPanel9.Children.Add(element);
-		stackPanel9.Children.Add(stackPanel4);
-		stackPanel9.Children.Add(dealBtn);
-		stackPanel9.Children.Add(stackPanel2);
-		stackPanel5.Children.Add(Card(stackPanel9));
-		StackPanel stackPanel10 = new StackPanel();
-		stackPanel10.Children.Add(Heading("Historia"));
-		stackPanel10.Children.Add(historyPanel);
-		stackPanel5.Children.Add(Card(stackPanel10));
-		base.Content = Scroll(stackPanel5);
+		StackPanel dealerBox = new StackPanel();
+		dealerBox.Children.Add(Label("Krupier", 12.0));
+		dealerBox.Children.Add(dealerHandLbl);
+		StackPanel playerBox = new StackPanel();
+		playerBox.Children.Add(Label("Ty", 12.0));
+		playerBox.Children.Add(playerHandLbl);
+		StackPanel tableBox = new StackPanel();
+		tableBox.Children.Add(dealerBox);
+		tableBox.Children.Add(Separator());
+		tableBox.Children.Add(playerBox);
+		tableBox.Children.Add(statusLbl);
+		root.Children.Add(Card(tableBox));
+		StackPanel betBox = new StackPanel();
+		betBox.Children.Add(betBar);
+		betBox.Children.Add(balRow);
+		betBox.Children.Add(dealBtn);
+		betBox.Children.Add(actionRow);
+		root.Children.Add(Card(betBox));
+		StackPanel historyBox = new StackPanel();
+		historyBox.Children.Add(Heading("Historia"));
+		historyBox.Children.Add(historyPanel);
+		root.Children.Add(Card(historyBox));
+		base.Content = Scroll(root);
 		LoadAsync();
 	}
 
@@ -222,9 +222,9 @@ public sealed class BlackjackGameView : CasinoGameBase
 			roundBet = bet;
 			ApplyState(jsonNode);
 			state = jsonNode?["state"]?.GetValue<string>();
-			bool flag = state == "player_bust" || state == "player_blackjack" || state == "complete" || state == "push";
-			SetGameButtons(!flag);
-			if (flag)
+			bool roundOver = state == "player_bust" || state == "player_blackjack" || state == "complete" || state == "push";
+			SetGameButtons(!roundOver);
+			if (roundOver)
 			{
 				FinishRound(jsonNode);
 			}
@@ -270,9 +270,9 @@ public sealed class BlackjackGameView : CasinoGameBase
 			}
 			ApplyState(jsonNode);
 			state = jsonNode?["state"]?.GetValue<string>();
-			bool flag = state == "player_bust" || state == "dealer_bust" || state == "complete" || state == "push";
-			SetGameButtons(!flag);
-			if (flag)
+			bool roundOver = state == "player_bust" || state == "dealer_bust" || state == "complete" || state == "push";
+			SetGameButtons(!roundOver);
+			if (roundOver)
 			{
 				FinishRound(jsonNode);
 			}
@@ -291,12 +291,12 @@ public sealed class BlackjackGameView : CasinoGameBase
 	{
 		if (node != null)
 		{
-			JsonArray jsonArray = node["playerHand"]?.AsArray();
-			JsonArray jsonArray2 = node["dealerHand"]?.AsArray();
+			JsonArray playerHand = node["playerHand"]?.AsArray();
+			JsonArray dealerHand = node["dealerHand"]?.AsArray();
 			int pv = node["playerValue"]?.GetValue<int>() ?? 0;
 			int dv = node["dealerValue"]?.GetValue<int>() ?? 0;
-			string playerCards = ((jsonArray != null) ? string.Join(" ", jsonArray.Select((JsonNode c) => CardStr(c))) : "—");
-			string dealerCards = ((jsonArray2 != null) ? string.Join(" ", jsonArray2.Select((JsonNode c) => CardStr(c))) : "—");
+			string playerCards = ((playerHand != null) ? string.Join(" ", playerHand.Select((JsonNode c) => CardStr(c))) : "—");
+			string dealerCards = ((dealerHand != null) ? string.Join(" ", dealerHand.Select((JsonNode c) => CardStr(c))) : "—");
 			base.Dispatcher.InvokeAsync(delegate
 			{
 				playerHandLbl.Text = $"{playerCards}  [{pv}]";

@@ -62,39 +62,39 @@ public sealed class CasesGameView : CasinoGameBase
 		{
 			await OpenAsync();
 		};
-		StackPanel stackPanel = new StackPanel
+		StackPanel balRow = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 		};
-		stackPanel.Children.Add(Label("Saldo", 12.0));
+		balRow.Children.Add(Label("Saldo", 12.0));
 		balanceLbl.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-		stackPanel.Children.Add(balanceLbl);
-		StackPanel stackPanel2 = new StackPanel
+		balRow.Children.Add(balanceLbl);
+		StackPanel selectedRow = new StackPanel
 		{
 			Orientation = Orientation.Horizontal,
 			Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
 		};
-		stackPanel2.Children.Add(Label("Wybrano:", 12.0));
+		selectedRow.Children.Add(Label("Wybrano:", 12.0));
 		selectedLbl.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-		stackPanel2.Children.Add(selectedLbl);
-		StackPanel stackPanel3 = new StackPanel
+		selectedRow.Children.Add(selectedLbl);
+		StackPanel root = new StackPanel
 		{
 			Margin = new Thickness(16.0)
 		};
-		stackPanel3.Children.Add(Heading("📦 Skrzynki"));
-		stackPanel3.Children.Add(Card(casesPanel));
-		StackPanel stackPanel4 = new StackPanel();
-		stackPanel4.Children.Add(stackPanel);
-		stackPanel4.Children.Add(stackPanel2);
-		stackPanel4.Children.Add(openBtn);
-		stackPanel4.Children.Add(resultLbl);
-		stackPanel3.Children.Add(Card(stackPanel4));
-		StackPanel stackPanel5 = new StackPanel();
-		stackPanel5.Children.Add(Heading("Historia"));
-		stackPanel5.Children.Add(historyPanel);
-		stackPanel3.Children.Add(Card(stackPanel5));
-		base.Content = Scroll(stackPanel3);
+		root.Children.Add(Heading("📦 Skrzynki"));
+		root.Children.Add(Card(casesPanel));
+		StackPanel openBox = new StackPanel();
+		openBox.Children.Add(balRow);
+		openBox.Children.Add(selectedRow);
+		openBox.Children.Add(openBtn);
+		openBox.Children.Add(resultLbl);
+		root.Children.Add(Card(openBox));
+		StackPanel historyBox = new StackPanel();
+		historyBox.Children.Add(Heading("Historia"));
+		historyBox.Children.Add(historyPanel);
+		root.Children.Add(Card(historyBox));
+		base.Content = Scroll(root);
 		LoadAsync();
 	}
 
@@ -116,11 +116,11 @@ public sealed class CasesGameView : CasinoGameBase
 				cases.Clear();
 				foreach (JsonNode item in arr)
 				{
-					int num = item?["id"]?.GetValue<int>() ?? 0;
-					string text = item?["name"]?.GetValue<string>() ?? $"Case #{num}";
-					int num2 = item?["price"]?.GetValue<int>() ?? 0;
-					cases.Add((num, text, num2));
-					casesPanel.Children.Add(BuildCaseBtn(num, text, num2));
+					int id = item?["id"]?.GetValue<int>() ?? 0;
+					string name = item?["name"]?.GetValue<string>() ?? $"Case #{id}";
+					int price = item?["price"]?.GetValue<int>() ?? 0;
+					cases.Add((id, name, price));
+					casesPanel.Children.Add(BuildCaseBtn(id, name, price));
 				}
 			});
 		}
@@ -136,25 +136,25 @@ public sealed class CasesGameView : CasinoGameBase
 
 	private Border BuildCaseBtn(int id, string name, int price)
 	{
-		TextBlock child = new TextBlock
+		TextBlock nameLbl = new TextBlock
 		{
 			Text = ("📦 " + name),
 			FontSize = 14.0,
 			FontWeight = FontWeights.SemiBold,
 			Foreground = Brushes.White
 		};
-		TextBlock child2 = new TextBlock
+		TextBlock priceLbl = new TextBlock
 		{
 			Text = $"{price} TC",
 			FontSize = 12.0,
 			Foreground = CasinoHub.BrGold
 		};
-		StackPanel child3 = new StackPanel
+		StackPanel info = new StackPanel
 		{
 			Children = 
 			{
-				child,
-				child2
+				nameLbl,
+				priceLbl
 			}
 		};
 		Border border = new Border
@@ -166,7 +166,7 @@ public sealed class CasesGameView : CasinoGameBase
 			Padding = new Thickness(14.0, 10.0, 14.0, 10.0),
 			Margin = new Thickness(0.0, 0.0, 0.0, 8.0),
 			Cursor = Cursors.Hand,
-			Child = child3
+			Child = info
 		};
 		border.MouseLeftButtonUp += delegate
 		{
@@ -217,15 +217,14 @@ public sealed class CasesGameView : CasinoGameBase
 			{
 				item = jsonNode?["reward"]?.GetValue<string>() ?? "?";
 			}
-			string item2 = item;
 			int value = jsonNode?["value"]?.GetValue<int>() ?? 0;
 			balance = jsonNode?["newBalance"]?.GetValue<int>() ?? balance;
 			base.Dispatcher.InvokeAsync(delegate
 			{
-				resultLbl.Text = $"🎁 Wylosowano: {item2} (+{value} TC)";
+				resultLbl.Text = $"🎁 Wylosowano: {item} (+{value} TC)";
 				resultLbl.Foreground = CasinoHub.BrGold;
 				balanceLbl.Text = $"{balance:N0} TC";
-				historyPanel.Children.Insert(0, HistoryItem(item2, $"+{value}", won: true));
+				historyPanel.Children.Insert(0, HistoryItem(item, $"+{value}", won: true));
 				while (historyPanel.Children.Count > 15)
 				{
 					historyPanel.Children.RemoveAt(historyPanel.Children.Count - 1);

@@ -58,13 +58,13 @@ public sealed class DiceGameView : CasinoGameBase
         infoRow.Children.Add(new StackPanel { Margin=new Thickness(20,0,0,0), Children={ Label("Mnożnik",12), profitLbl } });
         infoRow.Children.Add(new StackPanel { Margin=new Thickness(20,0,0,0), Children={ Label("Saldo",12), balanceLbl } });
 
-        var betCard = Card(new StackPanel { Children={ rollDisplay, statusLbl } }, new Thickness(0,0,0,10));
+        var rollCard = Card(new StackPanel { Children={ rollDisplay, statusLbl } }, new Thickness(0,0,0,10));
         var sliderCont = new StackPanel { Children={ Label("Szansa wygranej",12), chanceSlider, modeRow, betRow, infoRow, rollBtn } };
         var sliderCard = Card(sliderCont, new Thickness(0, 0, 0, 10));
         var histCard   = Card(new StackPanel { Children={ Heading("Historia"), historyPanel } }, null);
 
         Content = Scroll(new StackPanel { Margin=new Thickness(16), Children={
-            Heading("🎲 Kości"), betCard,sliderCard,histCard } });
+            Heading("🎲 Kości"), rollCard,sliderCard,histCard } });
         UpdateMult();
         _ = LoadAsync();
     }
@@ -99,8 +99,8 @@ public sealed class DiceGameView : CasinoGameBase
             _ = Dispatcher.InvokeAsync(() => {
                 betTb.Text = bet.ToString(); UpdateMult();
                 historyPanel.Children.Clear();
-                var cl=d["recent"]?.AsArray();
-                if (cl!=null) foreach (var r in cl.Take(10)) AddHistory(r);
+                var recent=d["recent"]?.AsArray();
+                if (recent!=null) foreach (var r in recent.Take(10)) AddHistory(r);
             });
         } catch (Exception ex) { _ = Dispatcher.InvokeAsync(()=>statusLbl.Text="Błąd: "+ex.Message); }
     }
@@ -134,7 +134,7 @@ public sealed class DiceGameView : CasinoGameBase
         if (r==null) return;
         int roll=r["roll"]?.GetValue<int>()??0; bool won=r["won"]?.GetValue<bool>()??false;
         int amt=won?r["winAmount"]?.GetValue<int>()??0:r["betAmount"]?.GetValue<int>()??0;
-        string mode2=r["mode"]?.GetValue<string>()??"";
-        historyPanel.Children.Add(HistoryItem(roll.ToString("D4"),won?$"+{amt}":$"-{amt}",won,mode2.ToUpper()));
+        string entryMode=r["mode"]?.GetValue<string>()??"";
+        historyPanel.Children.Add(HistoryItem(roll.ToString("D4"),won?$"+{amt}":$"-{amt}",won,entryMode.ToUpper()));
     }
 }

@@ -56,16 +56,16 @@ public sealed class InstallOptionsWindow : Window
 	{
 		try
 		{
-			string text = InstallPreferences.ValidateDirectory(path.Text);
-			if (text.StartsWith(Path.GetFullPath(AppContext.BaseDirectory), StringComparison.OrdinalIgnoreCase))
+			string directory = InstallPreferences.ValidateDirectory(path.Text);
+			if (directory.StartsWith(Path.GetFullPath(AppContext.BaseDirectory), StringComparison.OrdinalIgnoreCase))
 			{
 				throw new IOException("Klient wymaga osobnego folderu poza katalogiem aplikacji launchera");
 			}
-			Directory.CreateDirectory(text);
-			string text2 = Path.Combine(text, ".dalsavik-write-" + Guid.NewGuid().ToString("N"));
-			File.WriteAllText(text2, "");
-			File.Delete(text2);
-			Selected = Selected with { ClientDirectory = text, AutoUpdate = automatic.IsChecked == true };
+			Directory.CreateDirectory(directory);
+			string probeFile = Path.Combine(directory, ".dalsavik-write-" + Guid.NewGuid().ToString("N"));
+			File.WriteAllText(probeFile, "");
+			File.Delete(probeFile);
+			Selected = Selected with { ClientDirectory = directory, AutoUpdate = automatic.IsChecked == true };
 			DialogResult = true;
 		}
 		catch (Exception ex)

@@ -86,7 +86,7 @@ public sealed class RouletteGameView : CasinoGameBase
 
     Button BuildColorBtn(string text, Brush bg)
     {
-        var b = new Button
+        return new Button
         {
             Content = text,
             FontSize = 14, FontWeight = FontWeights.SemiBold,
@@ -97,7 +97,6 @@ public sealed class RouletteGameView : CasinoGameBase
             Cursor = System.Windows.Input.Cursors.Hand,
             HorizontalContentAlignment = HorizontalAlignment.Center,
         };
-        return b;
     }
 
     string ColorEmoji(string? color) => color switch

@@ -95,8 +95,7 @@ public sealed class SlotsGameView : CasinoGameBase
         try
         {
             bet = ClampBet(ParseBet(betTb), minBet, maxBet);
-            var payload = new { bet = bet };
-            var j = await Api.PostAsync("/api/slots", payload);
+            var j = await Api.PostAsync("/api/slots", new { bet });
             await Task.Delay(800);
 
             if (j?["error"] != null) { _ = Dispatcher.InvokeAsync(() => { resultLbl.Text = j["error"]!.GetValue<string>(); resultLbl.Foreground = CasinoHub.BrRed; }); return; }

@@ -98,15 +98,15 @@ public sealed class StreamHub : UserControl, IDisposable
         var sidebar=Frame(right); Grid.SetColumn(sidebar,1);
         content.Children.Add(sidebar);
 
-        var sample=new[]{("Dalsavik Knight","Kick","128"),("Crystal Mage","Twitch","86"),("Evo Adventures","Kick","42")};
+        var sample=new[]{(Name:"Dalsavik Knight",Platform:"Kick",Viewers:"128"),(Name:"Crystal Mage",Platform:"Twitch",Viewers:"86"),(Name:"Evo Adventures",Platform:"Kick",Viewers:"42")};
         foreach(var channel in sample)
         {
-            if(filter!="All" && filter!=channel.Item2) continue;
+            if(filter!="All" && filter!=channel.Platform) continue;
             var info=new StackPanel();
-            info.Children.Add(Text(channel.Item1,18));
-            info.Children.Add(Text(channel.Item2+" • LIVE (DEMO) • "+channel.Item3,12,Ice));
+            info.Children.Add(Text(channel.Name,18));
+            info.Children.Add(Text(channel.Platform+" • LIVE (DEMO) • "+channel.Viewers,12,Ice));
             var button=new Button{Content=info,HorizontalContentAlignment=HorizontalAlignment.Stretch,Background=System.Windows.Media.Brushes.Transparent,BorderBrush=Gold,Padding=new Thickness(12),Margin=new Thickness(0,0,0,12)};
-            button.Click+=(_,_)=>{title.Text=channel.Item1; description.Text=T("Przykładowa transmisja • ","Sample stream • ")+channel.Item2;};
+            button.Click+=(_,_)=>{title.Text=channel.Name; description.Text=T("Przykładowa transmisja • ","Sample stream • ")+channel.Platform;};
             channels.Children.Add(button);
         }
         title.Text=T("Wieczorny hunt w Ralrorix","Evening hunt in Dalsavik");

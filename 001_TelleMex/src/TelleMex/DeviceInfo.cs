@@ -167,7 +167,7 @@ public static class DeviceInfo
 
         var systemDiskSerial = SystemDiskSerial();
         var smbios = Clean(Text(product, "UUID"));
-        var board2 = Clean(Text(board, "SerialNumber"));
+        var boardSerial = Clean(Text(board, "SerialNumber"));
         var cpuId = Clean(Text(cpu, "ProcessorId"));
 
         // Fixed order + fixed labels: the hash changing with ordering would look like device churn.
@@ -175,7 +175,7 @@ public static class DeviceInfo
         {
             ("machineGuid", machineGuid),
             ("smbiosUuid", smbios),
-            ("boardSerial", board2),
+            ("boardSerial", boardSerial),
             ("cpuId", cpuId),
             ("systemDiskSerial", Clean(systemDiskSerial)),
         }.Where(s => !string.IsNullOrWhiteSpace(s.Value)).ToList();
@@ -188,7 +188,7 @@ public static class DeviceInfo
             1, DateTimeOffset.UtcNow, source, appVersion, hwid, signals.Select(s => s.Key).ToArray(),
             machineGuid, smbios,
             Clean(Text(bios, "SerialNumber")), Text(bios, "Manufacturer"), Text(bios, "SMBIOSBIOSVersion"),
-            Text(board, "Manufacturer"), Text(board, "Product"), board2,
+            Text(board, "Manufacturer"), Text(board, "Product"), boardSerial,
             Text(product, "Vendor"), Text(product, "Name"),
             Text(cpu, "Name")?.Trim(), cpuId, (int?)Long(cpu, "NumberOfCores"), Environment.ProcessorCount,
             Long(cs, "TotalPhysicalMemory"), Clean(systemDiskSerial), Safe(VolumeSerial),
