@@ -72,7 +72,7 @@ public partial class MainWindow
         {
             MountRewardTitle.Text = UiText.T("Odbierz losowego mounta");
             MountRewardMark.Text = "✕";
-            MountRewardMark.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(224, 128, 110));
+            MountRewardMark.Foreground = ErrBrush();
             MountRewardMarkLabel.Text = UiText.T("Nie odebrano");
             MountRewardDetail.Text = UiText.T("Jednorazowa nagroda — wybierz postać");
             MountCharacterPick.ItemsSource = auth.Characters.Select(c => c.Name).ToList();
@@ -306,7 +306,7 @@ public partial class MainWindow
             if (result.Ok && result.AllowMulti)
             {
                 validatedToken = token;
-                MultiTokenStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(111, 191, 143));
+                MultiTokenStatus.Foreground = OkBrush();
                 var detail = UiText.T("Token przyjety: drugi klient dozwolony");
                 if (result.MaxInstances > 2) detail += $" (max {result.MaxInstances})";
                 if (!string.IsNullOrEmpty(result.ExpiresAt)) detail += " · " + UiText.T("Wygasa") + ": " + result.ExpiresAt;
@@ -315,12 +315,12 @@ public partial class MainWindow
             else
             {
                 validatedToken = "";
-                MultiTokenStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(224, 128, 110));
+                MultiTokenStatus.Foreground = ErrBrush();
                 MultiTokenStatus.Text = UiText.T(result.Message.Length > 0 ? result.Message : "Token odrzucony");
             }
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { Log(ex); MultiTokenStatus.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(224, 128, 110)); MultiTokenStatus.Text = UiText.T("Nie mozna sprawdzic tokenu"); }
+        catch (Exception ex) { Log(ex); MultiTokenStatus.Foreground = ErrBrush(); MultiTokenStatus.Text = UiText.T("Nie mozna sprawdzic tokenu"); }
     }
 
     private void SaveMultiToken(string token)
@@ -513,8 +513,7 @@ public partial class MainWindow
     private void MoveCharacterSelection(int step)
     {
         if (CharacterList.Items.Count == 0) return;
-        var next = (CharacterList.SelectedIndex + step + CharacterList.Items.Count) % CharacterList.Items.Count;
-        CharacterList.SelectedIndex = next;
+        CharacterList.SelectedIndex = (CharacterList.SelectedIndex + step + CharacterList.Items.Count) % CharacterList.Items.Count;
     }
 
     private void UpdateCharacterPager()

@@ -16,8 +16,8 @@ public partial class MainWindow : Window
     private void BuildAccountManageContent()
     {
         AccountManageContent.Children.Clear();
-        var gold = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(216,189,128));
-        var muted = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(145,170,183));
+        var gold = GoldBrush();
+        var muted = MutedBrush();
         AccountManageContent.Children.Add(new System.Windows.Controls.TextBlock { Text = UiText.T("Zarzadzanie kontem"), Style = S("SectionTitle"), FontSize=18 });
         AccountManageContent.Children.Add(new System.Windows.Controls.TextBlock { Text = UiText.T("Profil, bezpieczenstwo i wsparcie konta Dalsavik"), Style = S("Description"), FontSize=12, Margin=new System.Windows.Thickness(0,4,0,12) });
 
@@ -123,11 +123,11 @@ public partial class MainWindow : Window
         var newP = amNewPass.Password;
         var rep = amRepeatPass.Password;
         if (oldP.Length == 0 || newP.Length == 0)
-            { amPassStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amPassStatus.Text = UiText.T("Wypelnij wszystkie pola"); return; }
+            { amPassStatus.Foreground = ErrBrush(); amPassStatus.Text = UiText.T("Wypelnij wszystkie pola"); return; }
         if (newP != rep)
-            { amPassStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amPassStatus.Text = UiText.T("Hasla sie roznia"); return; }
+            { amPassStatus.Foreground = ErrBrush(); amPassStatus.Text = UiText.T("Hasla sie roznia"); return; }
         if (newP.Length < 10 || newP.Length > 29)
-            { amPassStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amPassStatus.Text = UiText.T("Haslo musi miec 10-29 znakow"); return; }
+            { amPassStatus.Foreground = ErrBrush(); amPassStatus.Text = UiText.T("Haslo musi miec 10-29 znakow"); return; }
         btn.IsEnabled = false;
         amPassStatus.Foreground = System.Windows.Media.Brushes.LightSteelBlue;
         amPassStatus.Text = UiText.T("Zmiana hasla");
@@ -136,18 +136,18 @@ public partial class MainWindow : Window
             var (ok, msg) = await auth.ChangePasswordAsync(oldP, newP, closing.Token);
             if (ok)
             {
-                amPassStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(111,191,143));
+                amPassStatus.Foreground = OkBrush();
                 amPassStatus.Text = UiText.T("Haslo zmienione pomyslnie");
                 amOldPass.Clear(); amNewPass.Clear(); amRepeatPass.Clear();
             }
             else
             {
-                amPassStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110));
+                amPassStatus.Foreground = ErrBrush();
                 amPassStatus.Text = UiText.T(msg);
             }
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { Log(ex); amPassStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amPassStatus.Text = UiText.T("Nie można połączyć z serwerem"); }
+        catch (Exception ex) { Log(ex); amPassStatus.Foreground = ErrBrush(); amPassStatus.Text = UiText.T("Nie można połączyć z serwerem"); }
         finally { btn.IsEnabled = true; }
     }
 
@@ -157,11 +157,11 @@ public partial class MainWindow : Window
         var email = amNewEmail.Text.Trim();
         var pass = amEmailPass.Password;
         if (email.Length == 0 || !email.Contains('@'))
-            { amEmailStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amEmailStatus.Text = UiText.T("Podaj poprawny adres e-mail"); return; }
+            { amEmailStatus.Foreground = ErrBrush(); amEmailStatus.Text = UiText.T("Podaj poprawny adres e-mail"); return; }
         if (pass.Length == 0)
-            { amEmailStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amEmailStatus.Text = UiText.T("Podaj aktualne haslo"); return; }
+            { amEmailStatus.Foreground = ErrBrush(); amEmailStatus.Text = UiText.T("Podaj aktualne haslo"); return; }
         if (busy || running)
-            { amEmailStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amEmailStatus.Text = UiText.T("Zamknij klienta przed zmiana adresu e-mail."); return; }
+            { amEmailStatus.Foreground = ErrBrush(); amEmailStatus.Text = UiText.T("Zamknij klienta przed zmiana adresu e-mail."); return; }
         btn.IsEnabled = false;
         amEmailStatus.Foreground = System.Windows.Media.Brushes.LightSteelBlue;
         amEmailStatus.Text = UiText.T("Zmiana e-mail");
@@ -175,17 +175,17 @@ public partial class MainWindow : Window
                 RefreshFeed(btn, new RoutedEventArgs());
                 UpdateAuthUi();
                 QuickEmail.Text = email;
-                QuickStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(111,191,143));
+                QuickStatus.Foreground = OkBrush();
                 QuickStatus.Text = UiText.T("E-mail zmieniony. Zaloguj sie nowym adresem.");
             }
             else
             {
-                amEmailStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110));
+                amEmailStatus.Foreground = ErrBrush();
                 amEmailStatus.Text = UiText.T(msg);
             }
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { Log(ex); amEmailStatus.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(224,128,110)); amEmailStatus.Text = UiText.T("Nie można połączyć z serwerem"); }
+        catch (Exception ex) { Log(ex); amEmailStatus.Foreground = ErrBrush(); amEmailStatus.Text = UiText.T("Nie można połączyć z serwerem"); }
         finally { btn.IsEnabled = true; }
     }
 

@@ -16,8 +16,8 @@ public partial class MainWindow : Window
     {
         AdminContent.Children.Clear();
 
-        var gold = new SolidColorBrush(Color.FromRgb(216, 189, 128));
-        var dim = new SolidColorBrush(Color.FromRgb(145, 170, 183));
+        var gold = GoldBrush();
+        var dim = MutedBrush();
 
         AdminContent.Children.Add(new TextBlock
         {
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         {
             var row = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
             row.Children.Add(new TextBlock { Text = "●", FontSize = 8, Foreground = gold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) });
-            row.Children.Add(new TextBlock { Text = sys, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(237, 228, 209)), Margin = new Thickness(0, 0, 8, 0) });
+            row.Children.Add(new TextBlock { Text = sys, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = LightBrush(), Margin = new Thickness(0, 0, 8, 0) });
             row.Children.Add(new TextBlock { Text = desc, FontSize = 11, Foreground = dim, TextTrimming = TextTrimming.CharacterEllipsis });
             AdminContent.Children.Add(row);
         }
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
         {
             Text = UiText.T("Wczytywanie"),
             FontSize = 12,
-            Foreground = new SolidColorBrush(Color.FromRgb(145, 170, 183))
+            Foreground = MutedBrush()
         });
         AdminContent.Children.Add(container);
 

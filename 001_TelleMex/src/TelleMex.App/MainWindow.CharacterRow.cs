@@ -5,6 +5,5 @@ namespace TelleMex.App;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record Config;
     private sealed record CharacterRow(string Name, string Detail, CharacterInfo Info, string OutfitUrl);
 }

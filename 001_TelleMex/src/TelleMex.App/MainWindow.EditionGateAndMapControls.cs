@@ -24,7 +24,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Switches the launcher shell only when the required edition actually changes.
-    /// This is the visible half of the edition gate; core's EditionGate tests own the rule.
+    /// This is the visible half of the edition gate.
     /// </summary>
     void ApplyEditionAccess()
     {
@@ -220,8 +220,8 @@ public partial class MainWindow
     {
         if (SelectedCharacter is { Id: > 0 } character)
             return character.Id;
-        return (CharacterList.SelectedItem as CharacterRow)?.Info is { Id: > 0 } row
-            ? row.Id
+        return (CharacterList.SelectedItem as CharacterRow)?.Info is { Id: > 0 } info
+            ? info.Id
             : null;
     }
 
@@ -273,7 +273,7 @@ public partial class MainWindow
 
     async Task LoadRequiredEditionSectionAsync(StackPanel body)
     {
-        var muted = new SolidColorBrush(Color.FromRgb(145, 170, 183));
+        var muted = MutedBrush();
         body.Children.Clear();
 
         CharacterInfo? character = SelectedCharacter;
@@ -355,8 +355,8 @@ public partial class MainWindow
                 ? UiText.T("Zapisano wymaganą wersję.") + " " + saved.RequiredEdition
                 : saved.Message;
             status.Foreground = saved.Ok
-                ? new SolidColorBrush(Color.FromRgb(111, 191, 143))
-                : new SolidColorBrush(Color.FromRgb(224, 128, 110));
+                ? OkBrush()
+                : ErrBrush();
             save.IsEnabled = true;
             ApplyEditionGate();
         };
@@ -391,7 +391,7 @@ public partial class MainWindow
         atlasReady = true;
 
         // Floor dial 0..15.
-        for (int floor = 0; floor < 16; floor++)
+        for (int floor = 0; floor < floorButtons.Length; floor++)
         {
             int captured = floor;
             Button chipButton = Chip(FloorShort(floor), () => SelectFloor(captured));
@@ -409,8 +409,7 @@ public partial class MainWindow
 
         foreach (var (label, tab) in new[] { ("Potwory", "monsters"), ("Miejsca", "places"), ("Taski", "tasks") })
         {
-            string captured = tab;
-            Button chipButton = Chip(label, () => { wikiTab = captured; wikiPage = 0; PaintWiki(); });
+            Button chipButton = Chip(label, () => { wikiTab = tab; wikiPage = 0; PaintWiki(); });
             chipButton.Margin = new Thickness(2, 0, 2, 0);
             chipButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             chipButton.Tag = tab;
@@ -418,7 +417,7 @@ public partial class MainWindow
         }
 
         // One grid row per slot.
-        for (int index = 0; index < 5; index++)
+        for (int index = 0; index < WikiSlots; index++)
         {
             var card = new Border
             {

@@ -232,15 +232,15 @@ private void ApplyBetaShellChrome()
     if(!IsBetaShell) return;
     foreach(var zakazane in new[]{"NavWiki","NavMap","LeftRulesButton","LeftCasinoButton","FuncDonateButton","NavSettings","LeftAccountButton","HeaderCasinoButton","HeaderAdminButton","MountRewardPanel","ReferralPanel"})
         HideIfExists(this,zakazane);
-    if(FindName("OpenAdminNavButton") is UIElement beta)
-        beta.Visibility=auth.CanManageRequiredEdition?Visibility.Visible:Visibility.Collapsed;
+    if(FindName("OpenAdminNavButton") is UIElement adminNav)
+        adminNav.Visibility=auth.CanManageRequiredEdition?Visibility.Visible:Visibility.Collapsed;
     // Konto pozostaje dostępne.
-    if(FindName("NavAccount") is Button account)
+    if(FindName("NavAccount") is Button navAccount)
     {
-        account.Visibility=Visibility.Visible;
+        navAccount.Visibility=Visibility.Visible;
         var label=UiText.T(LoggedIn?"Nowa postać":"Załóż konto");
-        account.ToolTip=label;
-        System.Windows.Automation.AutomationProperties.SetName(account,label);
+        navAccount.ToolTip=label;
+        System.Windows.Automation.AutomationProperties.SetName(navAccount,label);
     }
     UpdateBetaLaunchCharacter();
     ApplyBetaWorldDensity();

@@ -138,7 +138,7 @@ public partial class MainWindow
     private void BuildReportContent()
     {
         ReportContent.Children.Clear();
-        var muted = new SolidColorBrush(Color.FromRgb(145, 170, 183));
+        var muted = MutedBrush();
         ReportContent.Children.Add(new TextBlock
         {
             Text = UiText.T("Zgłoś problem lub skontaktuj się z nami"),
@@ -229,13 +229,13 @@ public partial class MainWindow
         var description = reportDescription.Text.Trim();
         if (name.Length == 0 || email.Length == 0 || description.Length < 10)
         {
-            reportStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            reportStatus.Foreground = ErrBrush();
             reportStatus.Text = UiText.T("Wypełnij wszystkie pola (opis min. 10 znaków)");
             return;
         }
         if (!email.Contains('@'))
         {
-            reportStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            reportStatus.Foreground = ErrBrush();
             reportStatus.Text = UiText.T("Podaj poprawny adres e-mail");
             return;
         }
@@ -244,17 +244,17 @@ public partial class MainWindow
         reportStatus.Text = UiText.T("Wysyłanie zgłoszenia");
         try
         {
-            var subject = $"[{category}]\n\n{description}";
-            var (success, responseMsg) = await auth.SendContactAsync(name, email, subject, closing.Token);
+            var message = $"[{category}]\n\n{description}";
+            var (success, responseMsg) = await auth.SendContactAsync(name, email, message, closing.Token);
             if (success)
             {
-                reportStatus.Foreground = new SolidColorBrush(Color.FromRgb(111, 191, 143));
+                reportStatus.Foreground = OkBrush();
                 reportStatus.Text = UiText.T("Zgłoszenie wysłane! Odpowiemy na podany adres e-mail.");
                 reportDescription.Clear();
             }
             else
             {
-                reportStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+                reportStatus.Foreground = ErrBrush();
                 reportStatus.Text = UiText.T(responseMsg);
             }
         }
@@ -262,7 +262,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Log(ex);
-            reportStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            reportStatus.Foreground = ErrBrush();
             reportStatus.Text = UiText.T("Nie można połączyć z serwerem");
         }
         finally { btn.IsEnabled = true; }

@@ -102,8 +102,7 @@ public partial class MainWindow : System.Windows.Window
     private void ApplyGate()
     {
         if(busy || plan is null || plan.NeedsUpdate)return;
-        var t=MultiLaunchTokenBox?.Password??preferences.MultiLaunchToken??"";
-        var multi=t.Trim().Length>0;
+        var multi=(MultiLaunchTokenBox?.Password??preferences.MultiLaunchToken??"").Trim().Length>0;
         if(running && !multi)
         {
             PlayButton.Content=UiText.T("URUCHOMIONY");
@@ -479,8 +478,8 @@ public partial class MainWindow : System.Windows.Window
         HeaderPlayerName.Text = name;
         RightPlayerName.Text = name;
         // Status dots
-        var onlineColor = new SolidColorBrush(Color.FromRgb(111, 191, 143));
-        var offlineColor = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+        var onlineColor = OnlineBrush();
+        var offlineColor = ErrBrush();
         var statusColor = online ? onlineColor : offlineColor;
         var statusText = online ? UiText.T("Online") : UiText.T("Offline");
         HeaderStatusDot.Fill = statusColor;

@@ -83,8 +83,8 @@ public partial class MainWindow : Window
                             ShowMapFailure("Nie mozna zaladowac mapy — blad nawigacji");
                             return;
                         }
-                        try { if (MapWebView.CoreWebView2 is { } inject) await inject.ExecuteScriptAsync(AtlasScript); }
-                        catch (Exception inject) { Log(inject); }
+                        try { if (MapWebView.CoreWebView2 is { } webView) await webView.ExecuteScriptAsync(AtlasScript); }
+                        catch (Exception error) { Log(error); }
                         SetMapProgress(40, "Wczytywanie kafelkow...");
                         await WaitUntilMapReadyAsync();
                     });
@@ -101,8 +101,8 @@ public partial class MainWindow : Window
             }
 
             SetMapProgress(28, null);
-            var encyclopedia = new Uri(new Uri(config.PortalUrl.TrimEnd('/') + "/"), "mapa");
-            MapWebView.CoreWebView2.Navigate(encyclopedia.AbsoluteUri);
+            var mapUrl = new Uri(new Uri(config.PortalUrl.TrimEnd('/') + "/"), "mapa");
+            MapWebView.CoreWebView2.Navigate(mapUrl.AbsoluteUri);
         }
         catch (Exception error)
         {
@@ -132,9 +132,9 @@ public partial class MainWindow : Window
                     if (raw.Length >= 2 && raw[0] == '"')
                         raw = System.Text.Json.JsonSerializer.Deserialize<string>(raw) ?? raw;
                     using var state = System.Text.Json.JsonDocument.Parse(raw);
-                    var root = state.RootElement;
-                    tiles = root.TryGetProperty("tiles", out var tilesEl) && tilesEl.TryGetInt32(out var t) ? t : 0;
-                    ready = root.TryGetProperty("ready", out var readyEl) && readyEl.ValueKind == System.Text.Json.JsonValueKind.True;
+                    var stateRoot = state.RootElement;
+                    tiles = stateRoot.TryGetProperty("tiles", out var tilesEl) && tilesEl.TryGetInt32(out var t) ? t : 0;
+                    ready = stateRoot.TryGetProperty("ready", out var readyEl) && readyEl.ValueKind == System.Text.Json.JsonValueKind.True;
                 }
             }
             catch (Exception error) { Log(error); }
@@ -259,9 +259,9 @@ public partial class MainWindow : Window
         MapWikiStatus.Text = rows.Count == 0
             ? wikiTab == "places" && selectedMonster is null ? "Wybierz potwora" : "Brak wyników"
             : $"{rows.Count}" + (wikiTab == "tasks" ? " tasków" : wikiTab == "places" ? " miejsc" : " potworów");
-        for (var index = 0; index < 5; index++)
+        for (var index = 0; index < WikiSlots; index++)
         {
-            var row = wikiPage * 5 + index;
+            var row = wikiPage * WikiSlots + index;
             var slot = wikiSlots[index];
             var stack = (StackPanel)slot.Child;
             var title = (TextBlock)stack.Children[0];

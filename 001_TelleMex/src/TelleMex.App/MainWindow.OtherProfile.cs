@@ -21,7 +21,7 @@ public partial class MainWindow
 
         var gold = GoldBrush();
         var muted = MutedBrush();
-        var uiText = new SolidColorBrush(Color.FromRgb(201, 214, 220));
+        var bodyBrush = new SolidColorBrush(Color.FromRgb(201, 214, 220));
         var light = LightBrush();
 
         // Header: avatar + name + status
@@ -76,7 +76,7 @@ public partial class MainWindow
 
         // Bio
         OtherProfileContent.Children.Add(new TextBlock { Text = UiText.T("OPIS"), Style = S("Eyebrow"), Margin = new Thickness(0, 0, 0, 6) });
-        OtherProfileContent.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(profile.Bio) ? UiText.T("Brak opisu") : profile.Bio, FontSize = 12, Foreground = uiText, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
+        OtherProfileContent.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(profile.Bio) ? UiText.T("Brak opisu") : profile.Bio, FontSize = 12, Foreground = bodyBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
 
         // Achievements
         if (profile.Achievements.Count > 0)

@@ -17,11 +17,11 @@ public partial class MainWindow
     {
         ProfileContent.Children.Clear();
 
-        var levelBrush = new SolidColorBrush(Color.FromRgb(216, 189, 128));
-        var onlineBrush = new SolidColorBrush(Color.FromRgb(111, 191, 143));
-        var offlineBrush = new SolidColorBrush(Color.FromRgb(145, 170, 183));
+        var levelBrush = GoldBrush();
+        var onlineBrush = OnlineBrush();
+        var mutedBrush = MutedBrush();
         var chipText = new SolidColorBrush(Color.FromRgb(201, 214, 220));
-        var achName = new SolidColorBrush(Color.FromRgb(237, 228, 209));
+        var achName = LightBrush();
 
         var isOwn = profile is null || profile.IsOwn;
 
@@ -32,7 +32,7 @@ public partial class MainWindow
             {
                 Text = UiText.T("Ladowanie profilu..."),
                 FontSize = 12,
-                Foreground = offlineBrush
+                Foreground = mutedBrush
             });
             _ = LoadOwnProfileAsync();
             return;
@@ -64,9 +64,9 @@ public partial class MainWindow
         var badgeRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 0) };
         if (profile.IsPremium)
             badgeRow.Children.Add(new TextBlock { Text = "★ Premium", FontSize = 10, Foreground = levelBrush, Margin = new Thickness(0, 0, 10, 0) });
-        badgeRow.Children.Add(new TextBlock { Text = profile.IsOnline ? UiText.T("Online") : UiText.T("Offline"), FontSize = 10, Foreground = profile.IsOnline ? onlineBrush : offlineBrush });
+        badgeRow.Children.Add(new TextBlock { Text = profile.IsOnline ? UiText.T("Online") : UiText.T("Offline"), FontSize = 10, Foreground = profile.IsOnline ? onlineBrush : mutedBrush });
         if (!string.IsNullOrEmpty(profile.CreatedAt))
-            badgeRow.Children.Add(new TextBlock { Text = " · " + UiText.T("Konto od") + ": " + profile.CreatedAt, FontSize = 10, Foreground = offlineBrush });
+            badgeRow.Children.Add(new TextBlock { Text = " · " + UiText.T("Konto od") + ": " + profile.CreatedAt, FontSize = 10, Foreground = mutedBrush });
         textCol.Children.Add(badgeRow);
 
         header.Children.Add(textCol);
@@ -77,7 +77,7 @@ public partial class MainWindow
         var levelText = new TextBlock { Text = UiText.T("Poziom") + " " + profile.Level, FontSize = 14, FontWeight = FontWeights.Bold, Foreground = levelBrush };
         levelText.SetValue(DockPanel.DockProperty, Dock.Left);
         levelRow.Children.Add(levelText);
-        if (profile.XpNext > 0) levelRow.Children.Add(new TextBlock { Text = profile.Xp + "/" + profile.XpNext + " XP", FontSize = 11, Foreground = offlineBrush, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center });
+        if (profile.XpNext > 0) levelRow.Children.Add(new TextBlock { Text = profile.Xp + "/" + profile.XpNext + " XP", FontSize = 11, Foreground = mutedBrush, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center });
         ProfileContent.Children.Add(levelRow);
         if (profile.XpNext > 0)
         {
@@ -132,7 +132,7 @@ public partial class MainWindow
                 profilePrivacy.Items.Add(UiText.T("Prywatny"));
                 profilePrivacy.SelectedIndex = profile.Privacy switch { "friends" => 1, "private" => 2, _ => 0 };
                 ProfileContent.Children.Add(profilePrivacy);
-                profileStatus = new TextBlock { FontSize = 11, Foreground = offlineBrush, MinHeight = 14, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
+                profileStatus = new TextBlock { FontSize = 11, Foreground = mutedBrush, MinHeight = 14, Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
                 var saveBtn = new Button { Content = UiText.T("Zapisz profil"), Style = S("PrimaryButton"), FontSize = 12, Padding = new Thickness(16, 7, 16, 7), Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
                 saveBtn.Click += async (_, _) => await SaveProfileAsync(saveBtn);
                 ProfileContent.Children.Add(saveBtn);
@@ -158,10 +158,10 @@ public partial class MainWindow
                     };
                     var inner = new StackPanel();
                     inner.Children.Add(new TextBlock { Text = ach.Name, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = achName });
-                    inner.Children.Add(new TextBlock { Text = ach.Description, FontSize = 9, Foreground = offlineBrush, TextWrapping = TextWrapping.Wrap, MaxWidth = 180 });
+                    inner.Children.Add(new TextBlock { Text = ach.Description, FontSize = 9, Foreground = mutedBrush, TextWrapping = TextWrapping.Wrap, MaxWidth = 180 });
                     if (!string.IsNullOrEmpty(ach.UnlockedAt))
                     {
-                        inner.Children.Add(new TextBlock { Text = ach.UnlockedAt, FontSize = 8, Foreground = offlineBrush });
+                        inner.Children.Add(new TextBlock { Text = ach.UnlockedAt, FontSize = 8, Foreground = mutedBrush });
                     }
 
                     card.Child = inner;
@@ -193,7 +193,7 @@ public partial class MainWindow
 
                     var nameCol = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                     nameCol.Children.Add(new TextBlock { Text = ch.Name, FontSize = 12, Foreground = achName });
-                    nameCol.Children.Add(new TextBlock { Text = UiText.T("Poziom") + " " + ch.Level + "  " + ch.Vocation, FontSize = 10, Foreground = offlineBrush });
+                    nameCol.Children.Add(new TextBlock { Text = UiText.T("Poziom") + " " + ch.Level + "  " + ch.Vocation, FontSize = 10, Foreground = mutedBrush });
                     row.Children.Add(nameCol);
                     ProfileContent.Children.Add(row);
                 }
@@ -238,7 +238,7 @@ public partial class MainWindow
                 {
                     Text = message,
                     FontSize = 12,
-                    Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110))
+                    Foreground = ErrBrush()
                 });
             }
         }
@@ -251,7 +251,7 @@ public partial class MainWindow
             {
                 Text = UiText.T("Nie można połączyć z serwerem"),
                 FontSize = 12,
-                Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110))
+                Foreground = ErrBrush()
             });
         }
     }
@@ -269,12 +269,12 @@ public partial class MainWindow
             var (ok, message) = await auth.UpdateProfileAsync(bio, privacy, closing.Token);
             if (ok)
             {
-                profileStatus.Foreground = new SolidColorBrush(Color.FromRgb(111, 191, 143));
+                profileStatus.Foreground = OkBrush();
                 profileStatus.Text = UiText.T("Profil zapisany");
             }
             else
             {
-                profileStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+                profileStatus.Foreground = ErrBrush();
                 profileStatus.Text = message;
             }
         }
@@ -282,7 +282,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Log(ex);
-            profileStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            profileStatus.Foreground = ErrBrush();
             profileStatus.Text = UiText.T("Nie można połączyć z serwerem");
         }
         finally
@@ -307,7 +307,7 @@ public partial class MainWindow
             }
             else
             {
-                profileStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+                profileStatus.Foreground = ErrBrush();
                 profileStatus.Text = message;
             }
         }
@@ -315,7 +315,7 @@ public partial class MainWindow
         catch (Exception ex)
         {
             Log(ex);
-            profileStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            profileStatus.Foreground = ErrBrush();
             profileStatus.Text = UiText.T("Nie można połączyć z serwerem");
         }
         finally

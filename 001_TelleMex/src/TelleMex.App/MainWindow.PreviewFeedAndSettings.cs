@@ -41,19 +41,19 @@ public partial class MainWindow
         CharacterList.SelectedIndex = 0;
         CharacterEmpty.Visibility = Visibility.Collapsed;
         UpdateCharacterPager();
-        var preivewMount = Environment.GetEnvironmentVariable("DALSAVIK_PREVIEW_MOUNT");
-        if (preivewMount == "1" || preivewMount == "2")
+        var previewMount = Environment.GetEnvironmentVariable("DALSAVIK_PREVIEW_MOUNT");
+        if (previewMount == "1" || previewMount == "2")
         {
-            var preivewMounted = preivewMount == "2";
+            var previewMounted = previewMount == "2";
             MountRewardPanel.Visibility = Visibility.Visible;
             AccountHint.Visibility = Visibility.Collapsed;
-            MountRewardTitle.Text = preivewMounted ? "Widow Queen" : UiText.T("Odbierz losowego mounta");
-            MountRewardMark.Text = preivewMounted ? "✓" : "✕";
-            MountRewardMark.Foreground = new SolidColorBrush(preivewMounted
+            MountRewardTitle.Text = previewMounted ? "Widow Queen" : UiText.T("Odbierz losowego mounta");
+            MountRewardMark.Text = previewMounted ? "✓" : "✕";
+            MountRewardMark.Foreground = new SolidColorBrush(previewMounted
                 ? Color.FromRgb(0x6F, 0xBF, 0x8F)
                 : Color.FromRgb(0xE0, 0x80, 0x6E));
-            MountRewardMarkLabel.Text = UiText.T(preivewMounted ? "Odebrano" : "Nie odebrano");
-            MountRewardDetail.Text = preivewMounted
+            MountRewardMarkLabel.Text = UiText.T(previewMounted ? "Odebrano" : "Nie odebrano");
+            MountRewardDetail.Text = previewMounted
                 ? UiText.T("Odebrano dla") + " Totoro"
                 : UiText.T("Jednorazowa nagroda — wybierz postać");
             ReferralPanel.Visibility = Visibility.Visible;
@@ -61,10 +61,9 @@ public partial class MainWindow
             ReferralStatus.Text = UiText.T("Polecone") + ": 3";
             MountCharacterPick.ItemsSource = new[] { "Totoro", "Mala Czarodziejka" };
             MountCharacterPick.SelectedIndex = 0;
-            ClaimMountButton.Visibility = preivewMounted ? Visibility.Collapsed : Visibility.Visible;
-            MountCharacterPick.Visibility = preivewMounted ? Visibility.Collapsed : Visibility.Visible;
-            const string previewAdmin = "DALSAVIK_PREVIEW_ADMIN";
-            if (Environment.GetEnvironmentVariable(previewAdmin) != "0")
+            ClaimMountButton.Visibility = previewMounted ? Visibility.Collapsed : Visibility.Visible;
+            MountCharacterPick.Visibility = previewMounted ? Visibility.Collapsed : Visibility.Visible;
+            if (Environment.GetEnvironmentVariable("DALSAVIK_PREVIEW_ADMIN") != "0")
             {
                 AdminMultiPanel.Visibility = Visibility.Visible;
             }
@@ -76,7 +75,7 @@ public partial class MainWindow
             AccountHint.Visibility = Visibility.Collapsed;
             MountRewardTitle.Text = UiText.T("Odbierz losowego mounta");
             MountRewardMark.Text = "✕";
-            MountRewardMark.Foreground = new SolidColorBrush(Color.FromRgb(0xE0, 0x80, 0x6E));
+            MountRewardMark.Foreground = ErrBrush();
             MountRewardMarkLabel.Text = UiText.T("Nie odebrano");
             MountRewardDetail.Text = UiText.T("Jednorazowa nagroda — wybierz postać");
             MountCharacterPick.Visibility = Visibility.Visible;
@@ -326,13 +325,13 @@ public partial class MainWindow
         try
         {
             using var doc = JsonDocument.Parse(await FeedHttp.GetStringAsync(config.FeedUrl, closing.Token));
-            var root = doc.RootElement;
-            var world = root.GetProperty("world");
+            var feed = doc.RootElement;
+            var world = feed.GetProperty("world");
             var online = world.TryGetProperty("online", out var o) && o.ValueKind == JsonValueKind.True;
             var players = world.TryGetProperty("players", out var p) ? p.ToString() : "0";
             WorldStatus.Text = UiText.T(UiText.T((online ? "ONLINE" : "OFFLINE") + "  Gracze " + players));
             WorldStatus.Foreground = online ? Brushes.LightGreen : Brushes.LightSalmon;
-            if (root.TryGetProperty("boosted", out var boost))
+            if (feed.TryGetProperty("boosted", out var boost))
             {
                 ApplyBoostedSlot(boost, "creature", BoostedCreatureName,
                     BoostedCreatureImage, BoostedCreatureBoost);

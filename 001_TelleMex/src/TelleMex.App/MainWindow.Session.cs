@@ -15,8 +15,8 @@ public partial class MainWindow : Window
 {
     private void ShowCharacterForm(bool visible)
     {
-        var form = visible ? Visibility.Visible : Visibility.Collapsed;
-        CharacterForm.Visibility = CharacterFormHost.Visibility = CharacterCreateCard.Visibility = form;
+        var visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        CharacterForm.Visibility = CharacterFormHost.Visibility = CharacterCreateCard.Visibility = visibility;
         NewCharacterButton.IsEnabled = !visible;
         CharacterStatus.Text = "";
         if (visible)
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
                 ShowCharacterForm(false); FillCharacters();
             }
             else if (!LoggedIn) { UpdateAuthUi(); QuickStatus.Text = UiText.T("Sesja wygasla"); }
-            else { CharacterStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110)); CharacterStatus.Text = UiText.T(result.Message); }
+            else { CharacterStatus.Foreground = ErrBrush(); CharacterStatus.Text = UiText.T(result.Message); }
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
                 _ = RefreshRequiredEditionAsync();
                 return;
             }
-            QuickStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            QuickStatus.Foreground = ErrBrush();
             QuickStatus.Text = UiText.T(result.Message);
         }
         catch (OperationCanceledException) { }
@@ -185,7 +185,7 @@ public partial class MainWindow : Window
             if (!ok || profile is null || !LoggedIn) return;
             PremiumAccountPanel.Visibility = Visibility.Visible;
             PremiumAccountTitle.Text = UiText.T(profile.IsPremium ? "KONTO PREMIUM" : "KONTO FREE");
-            PremiumAccountTitle.Foreground = profile.IsPremium ? new SolidColorBrush(Color.FromRgb(216, 189, 128)) : new SolidColorBrush(Color.FromRgb(145, 170, 183));
+            PremiumAccountTitle.Foreground = profile.IsPremium ? GoldBrush() : MutedBrush();
             PremiumAccountDetail.Text = profile.IsPremium
                 ? UiText.T("Aktywne korzysci Premium")
                 : UiText.T("Przejdz na Premium, aby odblokowac korzysci");

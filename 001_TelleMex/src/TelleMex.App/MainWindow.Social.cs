@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     {
         RulesContent.Children.Clear();
 
-        var muted = new SolidColorBrush(Color.FromRgb(145, 170, 183));
+        var muted = MutedBrush();
         var light = new SolidColorBrush(Color.FromRgb(201, 214, 220));
 
         RulesContent.Children.Add(new TextBlock

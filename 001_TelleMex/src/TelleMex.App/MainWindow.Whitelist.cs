@@ -10,18 +10,18 @@ using TelleMex.Core;
 namespace TelleMex.App
 {
     /// <summary>
-    /// Whitelist administration section in the in-launcher account
-    /// management overlay.
+    /// Whitelist administration section in the launcher's admin panel
+    /// overlay.
     /// </summary>
     public partial class MainWindow
     {
         private async Task LoadWhitelistSectionAsync(StackPanel body)
         {
-            var gold = new SolidColorBrush(Color.FromRgb(216, 189, 128));
-            var muted = new SolidColorBrush(Color.FromRgb(145, 170, 183));
-            var light = new SolidColorBrush(Color.FromRgb(237, 228, 209));
-            var good = new SolidColorBrush(Color.FromRgb(111, 191, 143));
-            var bad = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+            var gold = GoldBrush();
+            var muted = MutedBrush();
+            var light = LightBrush();
+            var good = OkBrush();
+            var bad = ErrBrush();
 
             WhitelistSettingsResult settings;
             try { settings = await auth.GetWhitelistSettingsAsync(closing.Token); }
@@ -34,7 +34,7 @@ namespace TelleMex.App
             }
 
             bool enabled = settings.Settings.Enabled;
-            long rowVersion = settings.Settings.RowVersion;
+            int rowVersion = settings.Settings.RowVersion;
             var section = new WhitelistSectionScope { owner = this, body = body, warn = bad };
 
             // Toggle row
@@ -44,7 +44,7 @@ namespace TelleMex.App
             toggleBtn.Click += async (_, __) =>
             {
                 toggleBtn.IsEnabled = false;
-                var r = await auth.SetWhitelistModeAsync(!enabled, "", Guid.NewGuid().ToString("N"), (int)rowVersion, closing.Token);
+                var r = await auth.SetWhitelistModeAsync(!enabled, "", Guid.NewGuid().ToString("N"), rowVersion, closing.Token);
                 toggleBtn.IsEnabled = true;
                 if (!r.Ok) { toggleStatus.Text = UiText.T("Blad") + ": " + r.Message; toggleStatus.Foreground = bad; return; }
                 await LoadWhitelistSectionAsync(body);
@@ -131,8 +131,8 @@ namespace TelleMex.App
                     inner.Children.Add(new TextBlock { Text = grant.Reason, FontSize = 11, Foreground = muted, Margin = new Thickness(0, 2, 0, 0) });
                 }
                 var actionRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
-                var gStatus = new TextBlock { FontSize = 10, Foreground = muted, Margin = new Thickness(8, 4, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                var grantStatus = new WhitelistGrantStatus { gStatus = gStatus, row = new WhitelistGrantRow { grant = grant, section = section } };
+                var statusText = new TextBlock { FontSize = 10, Foreground = muted, Margin = new Thickness(8, 4, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+                var grantStatus = new WhitelistGrantStatus { statusText = statusText, row = new WhitelistGrantRow { grant = grant, section = section } };
                 if (grant.Status == "active")
                 {
                     var suspend = new Button { Content = UiText.T("Zawiesz"), Style = S("SecondaryButton"), FontSize = 10, Padding = new Thickness(10, 4, 10, 4) };
@@ -149,7 +149,7 @@ namespace TelleMex.App
                     restore.Click += new InactiveGrantButtons { restoreBtn = restore, status = grantStatus }.OnRestoreClick;
                     actionRow.Children.Add(restore);
                 }
-                actionRow.Children.Add(gStatus);
+                actionRow.Children.Add(statusText);
                 inner.Children.Add(actionRow);
                 card.Child = inner;
                 body.Children.Add(card);
@@ -160,7 +160,7 @@ namespace TelleMex.App
                 string query = (searchBox.Text ?? "").Trim();
                 searchBtn.IsEnabled = false;
                 searchStatus.Text = UiText.T("Szukam...");
-                searchStatus.Foreground = new SolidColorBrush(Color.FromRgb(145, 170, 183));
+                searchStatus.Foreground = muted;
                 searchResults.Children.Clear();
                 UserSearchResult result;
                 try { result = UserSearchResult.From(await auth.LookupWhitelistAccountsAsync(query, closing.Token), await auth.ListWhitelistAsync(null, 50, 0, closing.Token)); }
@@ -169,14 +169,11 @@ namespace TelleMex.App
                 if (!result.Ok || result.Items == null)
                 {
                     searchStatus.Text = UiText.T("Blad") + ": " + result.Message;
-                    searchStatus.Foreground = new SolidColorBrush(Color.FromRgb(224, 128, 110));
+                    searchStatus.Foreground = bad;
                     return;
                 }
                 searchStatus.Text = UiText.T("Znaleziono") + ": " + result.Items.Count;
                 if (result.Items.Count == 0) return;
-
-                var gold = new SolidColorBrush(Color.FromRgb(216, 189, 128));
-                var good = new SolidColorBrush(Color.FromRgb(111, 191, 143));
 
                 foreach (var user in result.Items)
                 {
@@ -195,9 +192,9 @@ namespace TelleMex.App
                     {
                         foreach (var c in user.Characters)
                         {
-                            string cs = new[] { "Deleted", "Blocked for testing" }.Contains(c.Status ?? "") ? (c.Status == "Deleted" ? UiText.T("usunieta") : UiText.T("zablokowana")) : "";
-                            string dot = string.IsNullOrEmpty(cs) ? "" : " (" + cs + ")";
-                            text.Children.Add(new TextBlock { Text = "  #" + c.CharacterId + " " + c.CharacterName + " lvl " + c.Level + dot, FontSize = 10, Foreground = muted });
+                            string statusLabel = new[] { "Deleted", "Blocked for testing" }.Contains(c.Status ?? "") ? (c.Status == "Deleted" ? UiText.T("usunieta") : UiText.T("zablokowana")) : "";
+                            string statusSuffix = string.IsNullOrEmpty(statusLabel) ? "" : " (" + statusLabel + ")";
+                            text.Children.Add(new TextBlock { Text = "  #" + c.CharacterId + " " + c.CharacterName + " lvl " + c.Level + statusSuffix, FontSize = 10, Foreground = muted });
                         }
                     }
                     header.Children.Add(text);
@@ -210,9 +207,9 @@ namespace TelleMex.App
                         charCombo.Items.Add(new ComboBoxItem { Content = "<- " + UiText.T("cala identyfikacja konta") + " ->", Tag = (int?)null });
                         foreach (var c in user.Characters ?? new System.Collections.Generic.List<UserSearchCharacterInfo>())
                         {
-                            string cs = new[] { "Deleted", "Blocked for testing" }.Contains(c.Status ?? "") ? (c.Status == "Deleted" ? UiText.T("usunieta") : UiText.T("zablokowana")) : "";
-                            string dot = string.IsNullOrEmpty(cs) ? "" : " (" + cs + ")";
-                            charCombo.Items.Add(new ComboBoxItem { Content = string.IsNullOrEmpty(cs) ? (c.CharacterName + " (lvl " + c.Level + ")") : ("! " + c.CharacterName + dot), Tag = (int?)c.CharacterId });
+                            string statusLabel = new[] { "Deleted", "Blocked for testing" }.Contains(c.Status ?? "") ? (c.Status == "Deleted" ? UiText.T("usunieta") : UiText.T("zablokowana")) : "";
+                            string statusSuffix = string.IsNullOrEmpty(statusLabel) ? "" : " (" + statusLabel + ")";
+                            charCombo.Items.Add(new ComboBoxItem { Content = string.IsNullOrEmpty(statusLabel) ? (c.CharacterName + " (lvl " + c.Level + ")") : ("! " + c.CharacterName + statusSuffix), Tag = (int?)c.CharacterId });
                         }
                         charCombo.SelectedIndex = 0;
                         form.Children.Add(charCombo);
@@ -223,11 +220,11 @@ namespace TelleMex.App
                         form.Children.Add(kindCombo);
                         form.Children.Add(new TextBlock { Text = UiText.T("Tryb"), FontSize = 9, Foreground = gold, Margin = new Thickness(0, 0, 0, 2) });
                         var modeRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 4) };
-                        bool grantType = false;
+                        bool gameAccess = false;
                         var b1 = new Button { Content = "<- " + UiText.T("Tryb") + " ->", Style = S("SecondaryButton"), FontSize = 10, Padding = new Thickness(6, 3, 6, 3) };
                         var b2 = new Button { Content = UiText.T("Caly dostep do gry") + " ->", Style = S("SecondaryButton"), FontSize = 10, Padding = new Thickness(6, 3, 6, 3), Margin = new Thickness(6, 0, 0, 0) };
-                        b1.Click += (_, __) => { grantType = false; b1.Background = new SolidColorBrush(Color.FromArgb(24, 216, 189, 128)); b2.Background = new SolidColorBrush(Color.FromArgb(11, 255, 255, 255)); };
-                        b2.Click += (_, __) => { grantType = true; b2.Background = new SolidColorBrush(Color.FromArgb(24, 216, 189, 128)); b1.Background = new SolidColorBrush(Color.FromArgb(11, 255, 255, 255)); };
+                        b1.Click += (_, __) => { gameAccess = false; b1.Background = new SolidColorBrush(Color.FromArgb(24, 216, 189, 128)); b2.Background = new SolidColorBrush(Color.FromArgb(11, 255, 255, 255)); };
+                        b2.Click += (_, __) => { gameAccess = true; b2.Background = new SolidColorBrush(Color.FromArgb(24, 216, 189, 128)); b1.Background = new SolidColorBrush(Color.FromArgb(11, 255, 255, 255)); };
                         b1.Background = new SolidColorBrush(Color.FromArgb(11, 255, 255, 255));
                         modeRow.Children.Add(b1); modeRow.Children.Add(b2);
                         form.Children.Add(modeRow);
@@ -245,7 +242,7 @@ namespace TelleMex.App
                         {
                             if (charCombo.SelectedItem is not ComboBoxItem charItem) return;
                             int? charId = charItem.Tag as int?;
-                            bool isRestore = user.AccountLifecycleStatus != "active" || (user.AccountLifecycleStatus == "active" && !user.GameAccess && grantType);
+                            bool isRestore = user.AccountLifecycleStatus != "active" || (user.AccountLifecycleStatus == "active" && !user.GameAccess && gameAccess);
                             if (isRestore)
                             {
                                 if (user.AccountLifecycleStatus == "revoked" && (user.AccessStatus == null || user.AccessStatus == ""))
@@ -265,7 +262,7 @@ namespace TelleMex.App
                             }
                             addBtn.IsEnabled = false;
                             string reason = (reasonCombo.SelectedItem is ComboBoxItem rc) ? (rc.Tag as string ?? "") : "";
-                            var r = await auth.GrantWhitelistAsync(user.AccountId, true, grantType, null, null, reason, Guid.NewGuid().ToString("N"), null, closing.Token);
+                            var r = await auth.GrantWhitelistAsync(user.AccountId, true, gameAccess, null, null, reason, Guid.NewGuid().ToString("N"), null, closing.Token);
                             addBtn.IsEnabled = true;
                             if (!r.Ok)
                             {

@@ -60,7 +60,7 @@ public partial class MainWindow : Window
 
     private sealed class WhitelistGrantStatus
     {
-        public TextBlock gStatus;
+        public TextBlock statusText;
         public WhitelistGrantRow row;
 
         internal async Task GrantActionAsync(Func<Task<WhitelistGrantResult>> action, Button[] buttons)
@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             foreach (var btn in buttons) btn.IsEnabled = false;
             var result = await action();
             if (result.Ok) await row.section.owner.LoadWhitelistSectionAsync(row.section.body);
-            else { gStatus.Text = result.Message; gStatus.Foreground = row.section.warn; foreach (var btn in buttons) btn.IsEnabled = true; }
+            else { statusText.Text = result.Message; statusText.Foreground = row.section.warn; foreach (var btn in buttons) btn.IsEnabled = true; }
         }
     }
 

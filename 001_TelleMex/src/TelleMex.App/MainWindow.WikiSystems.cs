@@ -39,8 +39,7 @@ public partial class MainWindow : Window
                         AddLine(
                             $"teleport {Int(tp, "x")}, {Int(tp, "y")}, {Int(tp, "z")}");
                 }
-            var qRoot2 = q.RootElement;
-            if (qRoot2.TryGetProperty("reward", out var rw) &&
+            if (qRoot.TryGetProperty("reward", out var rw) &&
                 rw.ValueKind == System.Text.Json.JsonValueKind.Object)
                 AddLine(UiText.T("Nagroda (formuła)") +
                         $": expPerHp {(rw.TryGetProperty("expPerHp", out var exp) ? exp.ToString() : "—")} · goldPerHp {(rw.TryGetProperty("goldPerHp", out var gold) ? gold.ToString() : "—")} · maxPlayers {Int(q.RootElement, "maxPlayers")}");
@@ -95,17 +94,17 @@ public partial class MainWindow : Window
         }
         else if (id.StartsWith("echo", StringComparison.Ordinal))
         {
-            using var e = await wikiSession.SystemAsync("echoRaids", closing.Token);
+            using var echo = await wikiSession.SystemAsync("echoRaids", closing.Token);
             AddTitle(UiText.T("Echo Raids"));
-            AddLine($"opcode {Int(e.RootElement, "opcode")} · announce {Int(e.RootElement, "announceTime")}s · duration {Int(e.RootElement, "duration")}s");
-            if (e.RootElement.TryGetProperty("schedule", out var sch))
+            AddLine($"opcode {Int(echo.RootElement, "opcode")} · announce {Int(echo.RootElement, "announceTime")}s · duration {Int(echo.RootElement, "duration")}s");
+            if (echo.RootElement.TryGetProperty("schedule", out var sch))
                 AddLine($"harmonogram włączony: {Flag(sch, "enabled")} · minPlayers {Int(sch, "minPlayers")}");
-            if (e.RootElement.TryGetProperty("exchange", out var ex))
-                AddBlock(UiText.T("Wymiana pyłu"), ex.EnumerateArray().Select(item =>
+            if (echo.RootElement.TryGetProperty("exchange", out var exchange))
+                AddBlock(UiText.T("Wymiana pyłu"), exchange.EnumerateArray().Select(item =>
                     $"{Text(item, "key")}  item {Int(item, "itemId")} ×{Int(item, "count")} za {Int(item, "price")} — " +
                     (item.TryGetProperty("desc", out var d) ? EncyclopediaReader.Localized(d, UiText.Language) : "")));
             if (id.StartsWith("echo-zone:", StringComparison.Ordinal) &&
-                e.RootElement.TryGetProperty("zones", out var zones))
+                echo.RootElement.TryGetProperty("zones", out var zones))
                 foreach (var z in zones.EnumerateArray())
                 {
                     if (Text(z, "id") != id[10..]) continue;
@@ -148,8 +147,8 @@ public partial class MainWindow : Window
                         AddTitle(Named(e, "name"));
                         AddLine("lvl " + Int(e, "level") + " · exclusive " +
                                 (s.RootElement.TryGetProperty(
-                                     "exclusive", out var ex) &&
-                                 ex.ValueKind == System.Text.Json.JsonValueKind.True));
+                                     "exclusive", out var exclusive) &&
+                                 exclusive.ValueKind == System.Text.Json.JsonValueKind.True));
                         if (e.TryGetProperty("pieces", out var pieces))
                             AddBlock(UiText.T("Części"),
                                 pieces.EnumerateArray().Select(p =>

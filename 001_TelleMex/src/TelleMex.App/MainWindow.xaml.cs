@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private readonly List<AtlasItem> atlasItems = new();
     private readonly Dictionary<string, List<AtlasSpot>> atlasSpots = new();
     private readonly Button[] floorButtons = new Button[16];
-    private readonly Border[] wikiSlots = new Border[5];
+    private readonly Border[] wikiSlots = new Border[WikiSlots];
     private readonly Dictionary<string, Button> markerButtons = new();
     private string wikiKind = "tab-monsters";
     private readonly Dictionary<string, Button> wikiTabButtons = new();
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
 
     private void AddLootRows(JsonElement loot)
     {
-        WikiDetail.Children.Add(new TextBlock { Text = UiText.T("Loot"), FontSize = 11, Foreground = new SolidColorBrush(Color.FromRgb(216, 189, 128)), Margin = new Thickness(0, 8, 0, 4) });
+        WikiDetail.Children.Add(new TextBlock { Text = UiText.T("Loot"), FontSize = 11, Foreground = GoldBrush(), Margin = new Thickness(0, 8, 0, 4) });
         foreach (var row in loot.EnumerateArray())
         {
             var itemId = Int(row, "itemId");
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
 
     private void AddBlock(string title, IEnumerable<string> lines)
     {
-        WikiDetail.Children.Add(new TextBlock { Text = title, FontSize = 11, Foreground = new SolidColorBrush(Color.FromRgb(216, 189, 128)), Margin = new Thickness(0, 8, 0, 4) });
+        WikiDetail.Children.Add(new TextBlock { Text = title, FontSize = 11, Foreground = GoldBrush(), Margin = new Thickness(0, 8, 0, 4) });
         foreach (var line in lines.Where(text => text.Length > 0)) AddLine(line);
     }
 
